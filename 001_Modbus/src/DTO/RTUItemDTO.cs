@@ -1,0 +1,10 @@
+namespace Modbus.DTO
+{
+    public class RTUItemDTO : ModbusItemDTO
+    {
+        /// <summary>
+        /// Unit identifier of the item; 1 unless set otherwise.
+        /// </summary>
+        public int ServerAddress = 1;
+    }
+}
