@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using OPC;
+using OPCAutomation;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// OPCRead against the in-memory OPC server stand-in. OPCRead is one shared instance, so each
+    /// test starts from a fresh server list and a disconnected reader.
+    /// </summary>
+    public class OPCTests : IDisposable
+    {
+        private readonly ServerProgram server;
+        private readonly OPCRead opc = OPCRead.opcRead;
+
+        public OPCTests()
+        {
+            opc.Disconnect();
+            ServerProgram.Clear();
+            server = ServerProgram.Register("Test.OPC.1");
+            server.DefineItem("Line1.Speed", 10.0);
+            server.DefineItem("Line1.Temp", 20.0);
+            server.DefineItem("Line2.Count", 30);
+            opc.BrowseServers();
+            opc.OPCServer = opc.Servers.Single();
+        }
+
+        public void Dispose()
+        {
+            opc.Disconnect();
+            ServerProgram.Clear();
+        }
+
+        [Fact]
+        public void AddRemoveCheckItems_KeepSubscriptionEqualToList()
+        {
+            Assert.True(opc.Run(new List<string> { "Line1.Speed" }));
+            // The program adds the first pen's tag again right after Run.
+            opc.AddItems(new List<string> { "Line1.Speed", "Line1.Temp" });
+            Assert.Equal(new[] { "Line1.Speed", "Line1.Temp" }, opc.Items.Keys.OrderBy(t => t));
+
+            opc.CheckItems(new List<string> { "Line1.Temp", "Line2.Count" });
+            Assert.Equal(new[] { "Line1.Temp", "Line2.Count" }, opc.Items.Keys.OrderBy(t => t));
+
+            opc.RemoveItems(new List<string>());
+            opc.RemoveItems(new List<string> { "Line1.Temp" });
+            Assert.Equal(new[] { "Line2.Count" }, opc.Items.Keys);
+            Assert.Equal(30, opc.Items["Line2.Count"].Value);
+        }
+
+        [Fact]
+        public void ServerValueChange_ReachesItemAndDataChange()
+        {
+            var seen = new List<(string, double, int)>();
+            OPCRead.DataChangeHandler h = (tag, value, quality, time) => seen.Add((tag, value, quality));
+            opc.DataChange += h;
+            try
+            {
+                opc.Run(new List<string> { "Line1.Speed" });
+                server.SetValue("Line1.Speed", 12.5);
+                server.SetValue("Line1.Temp", 99.0);   // not subscribed
+                opc.RemoveItems(new List<string> { "Line1.Speed" });
+                server.SetValue("Line1.Speed", 13.0);  // no longer subscribed
+            }
+            finally { opc.DataChange -= h; }
+            Assert.Equal(new[] { ("Line1.Speed", 10.0, 192), ("Line1.Speed", 12.5, 192) }, seen);
+            Assert.Empty(opc.Items);
+        }
+
+        [Fact]
+        public void ServerValueNotANumber_RaisesOPCErrorEvent()
+        {
+            string fault = null;
+            OPCRead.OPCErrorHandler h = (tag, f, details) => fault = tag + ":" + f;
+            opc.OPCErrorEvent += h;
+            try
+            {
+                opc.Run(new List<string> { "Line1.Speed" });
+                server.SetValue("Line1.Speed", "Off", 0);
+            }
+            finally { opc.OPCErrorEvent -= h; }
+            Assert.Equal("Line1.Speed:Data Error", fault);
+            Assert.Equal(10, opc.Items["Line1.Speed"].Value);
+        }
+
+        [Fact]
+        public void AddUnknownItem_RaisesAddItemError()
+        {
+            var errors = new List<string>();
+            OPCRead.OPCErrorHandler h = (tag, fault, details) => errors.Add(tag);
+            opc.AddItemError += h;
+            try
+            {
+                opc.Run(new List<string> { "Line1.Speed", "Line9.Missing" });
+            }
+            finally { opc.AddItemError -= h; }
+            Assert.Equal(new[] { "Line9.Missing" }, errors);
+            Assert.Equal(new[] { "Line1.Speed" }, opc.Items.Keys);
+        }
+
+        [Fact]
+        public void ConnectWithNoServerNamed_RaisesOPCErrorEvent()
+        {
+            string fault = null;
+            OPCRead.OPCErrorHandler h = (tag, f, details) => fault = f;
+            opc.OPCErrorEvent += h;
+            try
+            {
+                opc.OPCServer = "";
+                Assert.False(opc.Connect());
+                Assert.False(opc.Run(new List<string> { "Line1.Speed" }));
+            }
+            finally { opc.OPCErrorEvent -= h; }
+            Assert.Equal("Connect Error", fault);
+            Assert.False(opc.Connected);
+            Assert.Empty(opc.Items);
+        }
+    }
+}
