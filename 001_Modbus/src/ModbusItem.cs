@@ -135,13 +135,11 @@ namespace Modbus
                 LastSwap = value;
             }
         }
-        public ModbusItem()
-        {
-        }
         /// <summary>
         /// Copies ByteCount bytes starting at Index. None keeps their order. ByteWord reverses
         /// them, e.g. 12 34 56 78 becomes 78 56 34 12, the little-endian order BitConverter reads
-        /// on Windows.
+        /// on Windows. Byte swaps the two bytes of each register (34 12 78 56) and Word swaps the
+        /// registers (56 78 12 34), so a 2-byte value keeps its order under Word.
         /// </summary>
         public byte[] Swap(int Index, byte[] result)
         {
@@ -152,15 +150,15 @@ namespace Modbus
                 else if (ModSwap == enumModSwap.ByteWord) Arr[i] = result[Index + Arr.Length- 1 - i];
                 else if (ModSwap == enumModSwap.Byte)
                 {
-                    int Ind = Index + Arr.Length - 1 - ByteCount - i;
-                    if (Ind < Index) Ind += Arr.Length;
+                    int Ind = Index + i + 1;
+                    if (i % 2 == 1) Ind -= 2;
                     Arr[i] = result[Ind];
                 }
                 else if (ModSwap == enumModSwap.Word)
                 {
-                    int Ind = Index + ByteCount + i;
-                    if (Ind == Arr.Length) Ind -= Arr.Length;
-                    Arr[i] = result[Ind];
+                    int Ind = i + 2;
+                    if (Ind >= Arr.Length) Ind -= Arr.Length;
+                    Arr[i] = result[Index + Ind];
                 }
             }
             return Arr;
@@ -198,7 +196,7 @@ namespace Modbus
             }
             else if (ModFormat == enumModFormat.Int32)
             {
-                uint Temp = BitConverter.ToUInt32(Swap(2 * (Address - ReadBatch.Start), ReadBatch.Data), 0);
+                int Temp = BitConverter.ToInt32(Swap(2 * (Address - ReadBatch.Start), ReadBatch.Data), 0);
                 Data = Temp;
             }
 

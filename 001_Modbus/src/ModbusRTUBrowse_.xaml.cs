@@ -66,14 +66,18 @@ namespace Modbus
 
             tvBrowse.Init(Server);
         }
-        private void btnModbusPing_Click(object sender, RoutedEventArgs e)
-        {
-
-        } // btnModbusPing_Click
-
         private void btnModbusRTUConnect_Click(object sender, RoutedEventArgs e)
         {
-
+            try
+            {
+                // The button toggles: it connects when disconnected and disconnects otherwise.
+                if (!RTUModbus.Connected) RTUModbus.Connect();
+                else RTUModbus.Disconnect();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Modbus RTU Connect Fail");
+            }
         } // btnModbusRTUConnect_Click
 
         private void ModbusBrowse_KeyDown(object sender, KeyEventArgs e)

@@ -99,7 +99,7 @@ namespace Modbus
             {
                 // The setter only stores parsed addresses, so this parse gets a valid string.
                 IPAddress Server = IPAddress.Parse(ModbusIPAddress);
-                tcpClient.Connect(Server);
+                tcpClient.Connect(new IPEndPoint(Server, Port));
                 Connected = true;
                 // Re-arms reads after a failed background pass left ReadReady false.
                 ReadReady = true;

@@ -96,20 +96,4 @@ namespace Modbus.DataElements
             this.Header = sp;
         }
     }
-
-    // === Batch structure for Read operations ===
-    public class ReadBatch
-    {
-        /// <summary>
-        /// Data stays null until a read fills it.
-        /// </summary>
-        public byte[] Data;
-        public int ServerAddress = 1;
-        public int Start = 1;
-        public int End = 1;
-        /// <summary>
-        /// Defaults to 2, the byte size of one register.
-        /// </summary>
-        public int ByteCount = 2;
-    }
 }
