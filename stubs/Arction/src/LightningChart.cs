@@ -1,0 +1,40 @@
+// Stand-in for Arction LightningChart (Arction.Wpf.Charting): a plain replacement for the
+// renderer. It holds the chart's title, view, axes, series and cursors and draws nothing.
+using System;
+using System.Windows.Controls;
+using Arction.Wpf.Charting.Titles;
+using Arction.Wpf.Charting.Views.ViewXY;
+
+namespace Arction.Wpf.Charting
+{
+    /// <summary>
+    /// The chart control: a title and one XY view. Updates between BeginUpdate and EndUpdate are
+    /// counted so nested pairs end together.
+    /// </summary>
+    public class LightningChart : Control, IDisposable
+    {
+        public ChartTitle Title { get; } = new ChartTitle();
+        public ViewXY ViewXY { get; } = new ViewXY();
+        /// <summary>Open BeginUpdate calls not yet ended.</summary>
+        public int UpdateLevel { get; private set; }
+        public bool IsDisposed { get; private set; }
+
+        public void BeginUpdate()
+        {
+            UpdateLevel++;
+        }
+        public void EndUpdate()
+        {
+            if (UpdateLevel > 0)
+                UpdateLevel--;
+        }
+        /// <summary>Drops the view's series, axes and cursors.</summary>
+        public void Dispose()
+        {
+            ViewXY.PointLineSeries.Clear();
+            ViewXY.YAxes.Clear();
+            ViewXY.LineSeriesCursors.Clear();
+            IsDisposed = true;
+        }
+    }
+}
