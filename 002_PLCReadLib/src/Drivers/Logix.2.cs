@@ -10,7 +10,6 @@ using PLCReadLib.Data;
 
 using libplctag;
 using libplctag.DataTypes.Simple;
-using libplctag.NativeImport;
 using libplctag.DataTypes;
 
 using WPFTools.Controls;
