@@ -16,7 +16,6 @@ using static PLCReadLib.Controls.LogixBrowse;
 using System.IO;
 using LightPlot;
 using static PLCReadLib.Controls.S7Browse;
-using static PLCReadLib.Controls.ModbusBrowse;
 using static PLCReadLib.Controls.Micro8xxBrowse;
 
 

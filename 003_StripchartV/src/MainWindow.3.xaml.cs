@@ -15,8 +15,7 @@ using System.Data.Common;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Windows.Documents;
-using LightPlot.GraphData;
-using LightPlot.PlotPen;
+using static LightPlot.PlotPen;
 using Microsoft.Win32;
 
 namespace StripchartV
@@ -399,18 +398,18 @@ namespace StripchartV
         private void ModbusTCPBrowse_ItemDoubleClick(string AddTagString)
         {
             StripPen t = null;
-            Modbus.enumModbusType mt = Modbus.enumModbusType.Coils;
+            Modbus.enumModbusType mt = Modbus.enumModbusType.Coil;
             // The prefix selects the register table, and an unmatched prefix falls back to Coils.
             // "MODTC" cannot match a "MODTDI" string, so the order of these checks does not
             // matter.
             if (AddTagString.StartsWith("MODTDI"))
-                mt = Modbus.enumModbusType.DiscreteInputs;
+                mt = Modbus.enumModbusType.DiscreteInput;
             else if (AddTagString.StartsWith("MODTC"))
-                mt = Modbus.enumModbusType.Coils;
+                mt = Modbus.enumModbusType.Coil;
             else if(AddTagString.StartsWith("MODTIR"))
-                mt = Modbus.enumModbusType.InputRegisters;
+                mt = Modbus.enumModbusType.InputRegister;
             else if (AddTagString.StartsWith("MODTHR"))
-                mt = Modbus.enumModbusType.HoldingRegisters;
+                mt = Modbus.enumModbusType.HoldingRegister;
 
             if (dgPenSetup.SelectedCells.Count > 0)
             {                
@@ -532,15 +531,15 @@ namespace StripchartV
         private void ModbusRTUBrowse_ItemDoubleClick(string AddTagString)
         {
             StripPen t = null;
-            Modbus.enumModbusType mt = Modbus.enumModbusType.Coils;
+            Modbus.enumModbusType mt = Modbus.enumModbusType.Coil;
             if (AddTagString.StartsWith("MODRDI"))
-                mt = Modbus.enumModbusType.DiscreteInputs;
+                mt = Modbus.enumModbusType.DiscreteInput;
             else if (AddTagString.StartsWith("MODRC"))
-                mt = Modbus.enumModbusType.Coils;
+                mt = Modbus.enumModbusType.Coil;
             else if (AddTagString.StartsWith("MODRIR"))
-                mt = Modbus.enumModbusType.InputRegisters;
+                mt = Modbus.enumModbusType.InputRegister;
             else if (AddTagString.StartsWith("MODRHR"))
-                mt = Modbus.enumModbusType.HoldingRegisters;
+                mt = Modbus.enumModbusType.HoldingRegister;
 
             if (dgPenSetup.SelectedCells.Count > 0)
             {                

@@ -27,15 +27,18 @@ using System.Xml;
 using System.Data;
 using System.Windows.Media.Effects;
 using static Arction.Wpf.Charting.LightningChart;
-using WPFTools.FilterBuilder;
 
 namespace StripchartV
 {
-	public enum enumStatus { Stopped, Paused, Running }
+	public enum enumStatus { Stopped, Paused, Running, Starting }
 
 	public partial class MainWindow:Window, INotifyPropertyChanged
 	{
 		public static bool ExtendedFeatures = true;
+		/// <summary>
+		/// Flag values for SetThreadExecutionState. ES_CONTINUOUS keeps the requested state in
+		/// force until the next call. ES_SYSTEM_REQUIRED stops the system from idling to sleep.
+		/// </summary>
 		[Flags]
 		public enum EXECUTION_STATE : uint
 		{
@@ -616,7 +619,7 @@ namespace StripchartV
 			mnuMain.Items.Add(mniFile);
 			var mniEdit = new MenuItem { Header = "_Edit" };
 			mniEdit.Items.Add(new MenuItem { Header = "Cu_t",Command = ApplicationCommands.Cut });
-			mniEdit.Items.Add(new MenuItem { Header = "_Copy",Command = ApplicationCommands.Copy });
+			mniEdit.Items.Add(new MenuItem { Header = "_Copy",Command = ApplicationCommands.Copy,CommandTarget = this });
 			mniEdit.Items.Add(new MenuItem { Header = "_Paste",Command = ApplicationCommands.Paste });
 			mniEdit.Items.Add(new MenuItem { Header = "_Delete",Command = ApplicationCommands.Delete });
 			mniEdit.Items.Add(new MenuItem { Header = "_Replace",Command = ApplicationCommands.Replace });
@@ -672,6 +675,8 @@ namespace StripchartV
 			grdSetup.RowDefinitions.Add(rowFilter);
 			grdSetup.RowDefinitions.Add(new RowDefinition());
 			tabMain.Items.Add(new TabItem { Header = "Setup",Content = grdSetup });
+			// The last tab adds a plot when selected; plot tabs go in before it.
+			tabMain.Items.Add(new TabItem { Header = "+" });
 			var tabSources = new TabControl();
 			Grid.SetRow(tabSources,0);
 			grdSetup.Children.Add(tabSources);

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using Arction.Wpf.Charting.Titles;
 using static PLCReadLib.Drivers.S7Driver;
 using Microsoft.Win32;
@@ -18,17 +19,6 @@ namespace StripchartV
 {
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
-        /// <summary>
-        /// Flag values for SetThreadExecutionState. ES_CONTINUOUS keeps the requested state in
-        /// force until the next call. ES_SYSTEM_REQUIRED stops the system from idling to sleep.
-        /// </summary>
-        [FlagsAttribute]
-        private enum EXECUTION_STATE : uint
-        {
-            ES_SYSTEM_REQUIRED = 0x00000001,
-            ES_CONTINUOUS = 0x80000000,
-        }
-
         /// <summary>
         /// The state applies to the calling thread. It is called once from the constructor, so it
         /// lasts while the UI thread runs.
@@ -307,15 +297,30 @@ namespace StripchartV
                 tbPostTrigger.DataContext = clsSetup.Setup;
                 rtbNote.DataContext = clsSetup.Setup;
                 tbUnit.DataContext = clsSetup.Setup;
+                tbScan.SetBinding(TextBox.TextProperty, "ScanRate");
+                tbBuffer.SetBinding(TextBox.TextProperty, "Buffer");
+                tbPretrigger.SetBinding(TextBox.TextProperty, "PreTrigger");
+                tbPostTrigger.SetBinding(TextBox.TextProperty, "PostTrigger");
+                rtbNote.SetBinding(TextBox.TextProperty, "Note");
+                tbUnit.SetBinding(TextBox.TextProperty, "UnitText");
 
                 tbFilter.DataContext = dgPenSetup;
                 rowFilter.DataContext = dgPenSetup;
+                tbFilter.SetBinding(TextBox.TextProperty, new Binding("Filter") { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
 
                 ColorPicker.colorPicker.PropertyChanged += ColorPicker_PropertyChanged;
                 tbStartTime.DataContext = clsSetup.Setup;
+                tbStartTime.SetBinding(TextBox.TextProperty, new Binding("StartTime") { Mode = BindingMode.OneWay });
 
                 readErrorWindow.StopRequest += ReadErrorWindow_StopRequest;
                 LogPath = WPFTools.Tools.RegistryTools.GetPath("StripchartOPC");
+                // The logging fields have no DataContext of their own: they show this window's.
+                cbisUseTrigger.SetBinding(CheckBox.IsCheckedProperty, "isUseTrigger");
+                tbTrigger.SetBinding(TextBox.TextProperty, new Binding("PostTimeRemain") { Mode = BindingMode.OneWay });
+                cbisUseLogging.SetBinding(CheckBox.IsCheckedProperty, "isUseLogging");
+                tbLogInterval.SetBinding(TextBox.TextProperty, "LogInterval");
+                tbLogRemain.SetBinding(TextBox.TextProperty, new Binding("LogRemain") { Mode = BindingMode.OneWay });
+                tbLogPath.SetBinding(TextBox.TextProperty, "LogPath");
 
                 ScanEvent += MainWindow_ScanEvent;
 
@@ -344,6 +349,8 @@ namespace StripchartV
                 ChartControl.chartControl.XSpan.Span = WPFTools.Tools.RegistryTools.GetFavSpan("StripchartV");
                 cbOrdinal.DataContext = ChartControl.chartControl.XSpan;
                 cbSingleTime.DataContext = ChartControl.chartControl.XSpan;
+                cbOrdinal.SetBinding(CheckBox.IsCheckedProperty, "isOrdinal");
+                cbSingleTime.SetBinding(CheckBox.IsCheckedProperty, "isSingleTime");
 
                 XYChartControl.chartControl.Chart.Title.Visible = false;
                 XYChartControl.chartControl.ShowGroup = true;
@@ -409,6 +416,9 @@ namespace StripchartV
                 btnBrowse.DataContext = OPC.OPCRead.opcRead;
                 tbOPCStatus.DataContext = OPC.OPCRead.opcRead;
                 btnConnect.DataContext = OPC.OPCRead.opcRead;
+                cbOPCServers.SetBinding(ComboBox.ItemsSourceProperty, "Servers");
+                cbOPCServers.SetBinding(ComboBox.SelectedItemProperty, "OPCServer");
+                tbOPCStatus.SetBinding(TextBox.TextProperty, new Binding("Status") { Mode = BindingMode.OneWay });
                 automapOPCReport.bwMap.RunWorkerCompleted += BwOPCMap_RunWorkerCompleted;
                 OPC.OPCBrowse.opcBrowse.ItemDoubleClick += OPCBrowse_ItemDoubleClick;
                 OPC.OPCRead.opcRead.OPCErrorEvent += OPCRead_OPCErrorEvent;
@@ -418,16 +428,21 @@ namespace StripchartV
 
                 tbLogixIP.DataContext = PLCReadLib.Controls.LogixBrowse.logixBrowse.Logix;
                 tbLogixPath.DataContext = PLCReadLib.Controls.LogixBrowse.logixBrowse.Logix;
+                tbLogixIP.SetBinding(TextBox.TextProperty, "IPAddress");
+                tbLogixPath.SetBinding(TextBox.TextProperty, "RoutePath");
                 automapLogixReport.bwMap.RunWorkerCompleted += BwCLXMap_RunWorkerCompleted;
                 PLCReadLib.Controls.LogixBrowse.logixBrowse.ItemDoubleClick += LogixBrowse_ItemDoubleClick;
                 PLCReadLib.Controls.LogixBrowse.logixBrowse.Logix.ErrorEvent += Logix_ErrorEvent;
 
 
                 tbPLC5IP.DataContext = PLCReadLib.Data.PLC5.plc5.PLC5Logix;
+                tbPLC5IP.SetBinding(TextBox.TextProperty, "IPAddress");
 
                 tbSLC500IP.DataContext = PLCReadLib.Data.SLC500.slc500.SLC500Logix;
+                tbSLC500IP.SetBinding(TextBox.TextProperty, "IPAddress");
 
                 tbMicro8xxxIP.DataContext = PLCReadLib.Controls.Micro8xxBrowse.micro8xxBrowse.Micro8xx;
+                tbMicro8xxxIP.SetBinding(TextBox.TextProperty, "IPAddress");
                 PLCReadLib.Controls.Micro8xxBrowse.micro8xxBrowse.ItemDoubleClick += Micro8xxBrowse_ItemDoubleClick;
                 PLCReadLib.Controls.Micro8xxBrowse.micro8xxBrowse.Micro8xx.ErrorEvent += Micro8xx_ErrorEvent;
 
@@ -436,6 +451,11 @@ namespace StripchartV
                 cbS7CPU.DataContext = PLCReadLib.Controls.S7Browse.s7Browse.S7;
                 tbS7Rack.DataContext = PLCReadLib.Controls.S7Browse.s7Browse.S7;
                 tbS7Slot.DataContext = PLCReadLib.Controls.S7Browse.s7Browse.S7;
+                tbS7IP.SetBinding(TextBox.TextProperty, "IPAddress");
+                cbS7CPU.ItemsSource = Enum.GetValues(typeof(S7.Net.CpuType));
+                cbS7CPU.SetBinding(ComboBox.SelectedItemProperty, "CpuType");
+                tbS7Rack.SetBinding(TextBox.TextProperty, "Rack");
+                tbS7Slot.SetBinding(TextBox.TextProperty, "Slot");
                 PLCReadLib.Controls.S7Browse.s7Browse.ItemDoubleClick += S7Browse_ItemDoubleClick;
                 dgPenSetup.colCpuType.Visibility = Visibility.Collapsed;
                 dgPenSetup.colRack.Visibility = Visibility.Collapsed;
@@ -447,6 +467,9 @@ namespace StripchartV
                 tbModbusAddress.DataContext = Modbus.ModbusTCPBrowse.modbusBrowse.tcpModbus;
                 tbModbusTCPStatus.DataContext = Modbus.ModbusTCPBrowse.modbusBrowse.tcpModbus;
                 btnModbusTCPConnect.DataContext = Modbus.ModbusTCPBrowse.modbusBrowse.tcpModbus;
+                tbModbusIP.SetBinding(TextBox.TextProperty, "ModbusIPAddress");
+                tbModbusAddress.SetBinding(TextBox.TextProperty, "ServerAddress");
+                tbModbusTCPStatus.SetBinding(TextBox.TextProperty, new Binding("Connected") { Mode = BindingMode.OneWay });
                 Modbus.ModbusTCPBrowse.modbusBrowse.ItemDoubleClick += ModbusTCPBrowse_ItemDoubleClick;
 
                 cbRTUCommPorts.DataContext = Modbus.ModbusRTUBrowse.modbusBrowse.RTUModbus;
@@ -455,6 +478,15 @@ namespace StripchartV
                 cbStopBits.DataContext = Modbus.ModbusRTUBrowse.modbusBrowse.RTUModbus;
                 tbModbusRTUStatus.DataContext = Modbus.ModbusRTUBrowse.modbusBrowse.RTUModbus;
                 btnModbusRTUConnect.DataContext = Modbus.ModbusRTUBrowse.modbusBrowse.RTUModbus;
+                cbRTUCommPorts.SetBinding(ComboBox.ItemsSourceProperty, "CommPorts");
+                cbRTUCommPorts.SetBinding(ComboBox.SelectedItemProperty, "CommPort");
+                cbBaudRates.SetBinding(ComboBox.ItemsSourceProperty, "BaudRates");
+                cbBaudRates.SetBinding(ComboBox.SelectedItemProperty, "BaudRate");
+                cbParity.SetBinding(ComboBox.ItemsSourceProperty, "enumParitys");
+                cbParity.SetBinding(ComboBox.SelectedItemProperty, "Parity");
+                cbStopBits.SetBinding(ComboBox.ItemsSourceProperty, "enumStopBits");
+                cbStopBits.SetBinding(ComboBox.SelectedItemProperty, "StopBit");
+                tbModbusRTUStatus.SetBinding(TextBox.TextProperty, new Binding("Connected") { Mode = BindingMode.OneWay });
                 Modbus.ModbusRTUBrowse.modbusBrowse.ItemDoubleClick += ModbusRTUBrowse_ItemDoubleClick;
                 clsSetup.Setup.ModbusRTUItem.ModbusErrorEvent += ModbusRTUItem_ModbusErrorEvent;
 
