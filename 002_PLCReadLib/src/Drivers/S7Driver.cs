@@ -37,6 +37,11 @@ namespace PLCReadLib.Drivers
 		private Plc plc;
 		private Task poll;
 		private bool started;
+		/// <summary>
+		/// The context Start was called on (the UI's, in the program). Poll errors are raised
+		/// there, as Subscribe's are.
+		/// </summary>
+		private SynchronizationContext context;
 
 		// A changed connection setting makes the next poll open a new connection.
 		private string _IPAddress = "";
@@ -108,6 +113,7 @@ namespace PLCReadLib.Drivers
 		{
 			lock (Tags) {
 				started = true;
+				context = SynchronizationContext.Current ?? context;
 				if (poll == null && Tags.Count > 0) {
 					poll = Task.Run(() => Poll());
 				}
@@ -134,7 +140,7 @@ namespace PLCReadLib.Drivers
 						p.Open();
 						plc = p;
 					} catch (Exception ex) {
-						ErrorEvent?.Invoke("", "S7 Connect", ex.Message);
+						PollError("", "S7 Connect", ex.Message);
 						Thread.Sleep(RetryTime);
 						continue;
 					}
@@ -147,12 +153,21 @@ namespace PLCReadLib.Drivers
 						item.ReadReady = true;
 						DataReceived?.Invoke(this, item);
 					} catch (Exception ex) {
-						ErrorEvent?.Invoke(item.Tag, "S7 Read", ex.Message);
+						PollError(item.Tag, "S7 Read", ex.Message);
 					}
 				}
 				Thread.Sleep(PollTime);
 			}
 			plc?.Close();
+		}
+
+		private void PollError(string tag, string fault, string details)
+		{
+			if (context == null) {
+				ErrorEvent?.Invoke(tag, fault, details);
+			} else {
+				context.Post(_ => ErrorEvent?.Invoke(tag, fault, details), null);
+			}
 		}
 
 		/// <summary>
