@@ -10,6 +10,10 @@ namespace StripchartV
     {
         private void Application_Startup(object sender, StartupEventArgs e)
         {
+            // VTextBox writes each key stroke to its source, and a source that notifies is read
+            // back: a number field showing the text as typed keeps "1." from becoming "1". Set
+            // before the first text box exists.
+            FrameworkCompatibilityPreferences.KeepTextBoxDisplaySynchronizedWithTextProperty = false;
             new MainWindow().Show();
         }
     }

@@ -189,7 +189,9 @@ namespace StripchartV
 			{
 				Pen.ClearData();
 			}
-			Setup.StartTime = DateTime.Now;
+			// Samples are placed from XSpan.StartTime and the logs cut from Setup.StartTime, so both
+			// restart here.
+			Setup.StartTime = LightPlot.XSpan.StartTime = DateTime.Now;
 			ChartControl.chartControl.XSpan.AutoScale();
 			PlotBusy = false;
 			if(Setup.isLive)

@@ -67,7 +67,7 @@ namespace StripchartV
         /// <summary>
         /// The public read/write instance properties of o that convert to and from text, as
         /// attributes in invariant text: the named ones, or every one not in skip. Null values are
-        /// left out.
+        /// left out. A DateTime is written as XML time, as its invariant text drops the milliseconds.
         /// </summary>
         private static IEnumerable<XAttribute> ToXml(object o, string[] names, string[] skip = null)
         {
@@ -78,7 +78,7 @@ namespace StripchartV
                 TypeConverter conv = TypeDescriptor.GetConverter(p.PropertyType);
                 object value = p.GetValue(o);
                 if (value != null && conv.CanConvertFrom(typeof(string)))
-                    yield return new XAttribute(p.Name, conv.ConvertToInvariantString(value));
+                    yield return new XAttribute(p.Name, value is DateTime ? value : conv.ConvertToInvariantString(value));
             }
         }
 
@@ -148,7 +148,9 @@ namespace StripchartV
                     var points = clsSetup.Setup.Pens.SelectMany(t => t.PointLineSeries.Points).ToList();
                     StripPen.XMax = points.Count > 0 ? points.Max(t => t.X) : 0.0;
                     Buffer = clsSetup.Setup.Pens.Select(t => t.PointLineSeries.PointCount).DefaultIfEmpty().Max();
-                    clsSetup.Setup.isAutoScaleReqd = true;
+                    // Saved plot pens keep their ranges (MakePlot would fit them to the data); a
+                    // file without any is fitted.
+                    clsSetup.Setup.isAutoScaleReqd = !clsSetup.Setup.Plots.Any(t => t.PlotPens.Count > 0);
                 }
                 finally
                 {
@@ -214,6 +216,8 @@ namespace StripchartV
                             .Select(t => t.X.ToString("R", CultureInfo.InvariantCulture) + "," + t.Y.ToString("R", CultureInfo.InvariantCulture))))))),
                     new XElement("Plots", clsSetup.Setup.Plots.Select(plot => new XElement("Plot", new XAttribute("Format", plot.PlotFormat),
                         plot.PlotPens.Select(ppen => new XElement("PlotPen", new XAttribute("Tag", ((StripPen)ppen.Pen).Tag), ToXml(ppen, null, PenRuntime))))))));
+                // The log folder may not exist yet.
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
                 doc.Save(path);
                 if (isUserSave)
                     Filename = path;
@@ -265,6 +269,8 @@ namespace StripchartV
                 int idx = selected.Count > 0 ? clsSetup.Setup.Pens.IndexOf(selected.Last()) + 1 : clsSetup.Setup.Pens.Count;
                 foreach (XElement x in XElement.Parse(Clipboard.GetText()).Elements("Pen"))
                     clsSetup.Setup.Pens.Insert(idx++, NewPen(x));
+                // Pens added already active raise no "Active", so the plots' pen lists are rebuilt here.
+                clsSetup.Setup.isDirty = true;
             }
             catch (Exception ex)
             {
@@ -300,17 +306,18 @@ namespace StripchartV
         #region Tools
         /// <summary>
         /// Shows a tool window at this window's top right, 100 down, as the browse windows are
-        /// placed; one already open is brought forward.
+        /// placed; one already open is brought forward. It is shown before it is placed: a window
+        /// sized to its content has no Width, and ActualWidth is only measured after Show.
         /// </summary>
         private void ShowTool(Window w)
         {
             if (!w.IsVisible)
             {
                 w.Owner = this;
-                var p = PointToScreen(new Point(ActualWidth - w.Width, 100));
+                w.Show();
+                var p = PointToScreen(new Point(ActualWidth - w.ActualWidth, 100));
                 w.Left = p.X / Misc.Wfct;
                 w.Top = p.Y / Misc.Hfct;
-                w.Show();
             }
             else
                 w.Focus();

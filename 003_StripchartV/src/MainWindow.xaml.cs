@@ -403,6 +403,8 @@ namespace StripchartV
 
                 //Event triggered when the Browse button is clicked in the Filter column of the dgPenSetup list.
                 dgPenSetup.BrowseEvent += DgPenSetup_BrowseEvent;
+                // Tags dragged from the Modbus browse windows are added as their double click adds them.
+                dgPenSetup.ItemDrop += t => { if (t.StartsWith("MODT")) ModbusTCPBrowse_ItemDoubleClick(t); else ModbusRTUBrowse_ItemDoubleClick(t); };
 
 
                 // Runs after the Setup and Pens handlers are attached, so the default pens raise

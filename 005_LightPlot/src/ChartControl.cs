@@ -1,5 +1,7 @@
 using System.ComponentModel;
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 using Arction.Wpf.Charting.Axes;
 using Arction.Wpf.Charting.Views.ViewXY;
@@ -7,7 +9,8 @@ using Arction.Wpf.Charting.Views.ViewXY;
 namespace LightPlot
 {
     /// <summary>
-    /// The linear chart: pens against seconds from XSpan.StartTime. The X axis follows XSpan.
+    /// The linear chart: pens against seconds from XSpan.StartTime. The X axis follows XSpan,
+    /// whose Span is edited in the field beside the buttons.
     /// LineSeriesCursors[0] is the run-time cursor; [1] and [2] are the CursorSelect range.
     /// A click on the chart is a CursorSelect pick; a completed range redraws the pattern plot.
     /// </summary>
@@ -24,6 +27,11 @@ namespace LightPlot
         private ChartControl()
         {
             AddButton(btnClearOutside);
+            // The span field: a new span is raised as "Span", which the program stores.
+            pnlSample.Children.Add(new TextBlock { Text = "Span (s)", Margin = new Thickness(8, 0, 2, 0), VerticalAlignment = VerticalAlignment.Center });
+            var tbSpan = new TextBox { Width = 60, Margin = new Thickness(2) };
+            tbSpan.SetBinding(TextBox.TextProperty, new Binding("Span") { Source = XSpan });
+            pnlSample.Children.Add(tbSpan);
             for (int i = 0; i < 3; i++)
                 Chart.ViewXY.LineSeriesCursors.Add(new LineSeriesCursor());
             CursorSelect = new CursorSelect(Chart.ViewXY.LineSeriesCursors[1], Chart.ViewXY.LineSeriesCursors[2]);

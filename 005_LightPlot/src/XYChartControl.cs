@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Windows.Data;
 using Arction.Wpf.Charting.SeriesXY;
 
 namespace LightPlot
@@ -13,7 +14,14 @@ namespace LightPlot
         private static readonly XYChartControl instance = new XYChartControl();
         public static XYChartControl chartControl { get { return instance; } }
 
-        private XYChartControl() { }
+        private XYChartControl()
+        {
+            // The program sets the sample buttons' state on the linear chart only; these follow it.
+            var c = ChartControl.chartControl;
+            btnSample.SetBinding(ContentProperty, new Binding("Content") { Source = c.btnSample });
+            btnPause.SetBinding(ContentProperty, new Binding("Content") { Source = c.btnPause });
+            btnPause.SetBinding(IsEnabledProperty, new Binding("IsEnabled") { Source = c.btnPause });
+        }
 
         protected override void ShowPens()
         {
@@ -22,6 +30,7 @@ namespace LightPlot
                 Chart.ViewXY.PointLineSeries.Add(p.XYSeries);
                 Chart.ViewXY.YAxes.Add(p.Pen.AxisY);
             }
+            PlotXY();
         }
         /// <summary>
         /// Pairs the newest samples of the first pen (x) with the newest samples of each other pen

@@ -26,6 +26,14 @@ namespace StripchartV.Controls
         /// </summary>
         public event BrowseEventHandler BrowseEvent;
 
+        public delegate void ItemDropHandler(string Item);
+        /// <summary>
+        /// Tags dragged from a browse window were dropped on the grid: raised once per
+        /// "type,tag,address" item, in the form the browse window's ItemDoubleClick gives, after
+        /// the row under the drop is selected.
+        /// </summary>
+        public event ItemDropHandler ItemDrop;
+
         public readonly DataGridColumn colActive, colLabel, colDataType, colTag, colBrowse, colIPAddress, colRoutePath,
             colCpuType, colRack, colSlot, colDataFormat, colModType, colModFormat, colModSwap, colServerAddress,
             colGroup, colLine, colTrigger, colTriggerValue, colTriggerStatus;
@@ -57,6 +65,8 @@ namespace StripchartV.Controls
         {
             AutoGenerateColumns = false;
             CanUserAddRows = true;
+            AllowDrop = true;
+            Drop += DgPenSetup_Drop;
             colActive = Add(new DataGridCheckBoxColumn { Header = "Active", Binding = Bind("Active") });
             colLabel = Text("Label", "Label");
             colDataType = Combo("Type", "DataType", typeof(enumDataType));
@@ -127,6 +137,22 @@ namespace StripchartV.Controls
         {
             if (((FrameworkElement)sender).DataContext is StripPen pen)
                 BrowseEvent?.Invoke(pen);
+        }
+
+        private void DgPenSetup_Drop(object sender, DragEventArgs e)
+        {
+            if (!(e.Data.GetData(DataFormats.StringFormat) is string items))
+                return;
+            // The items land on the row under the mouse, as double-clicked ones land on the selected row.
+            if (ContainerFromElement(this, (DependencyObject)e.OriginalSource) is DataGridRow row)
+            {
+                UnselectAllCells();
+                SelectedItem = row.Item;
+            }
+            // The browse windows join the items' fields with commas: "MODTHR,40001,10.0.0.5,MODTHR,...".
+            var f = items.Split(',');
+            for (int i = 0; i + 2 < f.Length; i += 3)
+                ItemDrop?.Invoke(f[i] + "," + f[i + 1] + "," + f[i + 2]);
         }
 
         protected override void OnItemsSourceChanged(System.Collections.IEnumerable oldValue, System.Collections.IEnumerable newValue)

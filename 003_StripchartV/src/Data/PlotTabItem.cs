@@ -28,7 +28,8 @@ namespace StripchartV.Data
         {
             var menu = new ContextMenu();
             foreach (var format in new[] { enumPlotFormat.Linear, enumPlotFormat.XY, enumPlotFormat.Pattern })
-                AddItem(menu, FormatNames[(int)format], () => PlotFormat = format);
+                // The tab is selected first: MakePlot, which a format change runs, plots the selected tab.
+                AddItem(menu, FormatNames[(int)format], () => { IsSelected = true; PlotFormat = format; });
             menu.Items.Add(new Separator());
             AddItem(menu, "Move Left", () => Notify("Left"));
             AddItem(menu, "Move Right", () => Notify("Right"));
@@ -111,10 +112,12 @@ namespace StripchartV.Data
                         grid = new Grid();
                         grid.RowDefinitions.Add(new RowDefinition());
                         grid.RowDefinitions.Add(new RowDefinition());
+                        // Shown first: the tab control still shows the chart of the tab left
+                        // before, and lets go of it only when this tab's content changes.
+                        Content = grid;
                         Grid.SetRow(PatternPlot.patternPlot, 1);
                         grid.Children.Add(ChartControl.chartControl);
                         grid.Children.Add(PatternPlot.patternPlot);
-                        Content = grid;
                     }
                 }
                 else

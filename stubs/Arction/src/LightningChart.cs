@@ -1,7 +1,10 @@
 // Stand-in for Arction LightningChart (Arction.Wpf.Charting): a plain replacement for the
-// renderer. It holds the chart's title, view, axes, series and cursors and draws nothing.
+// renderer. It holds the chart's title, view, axes, series and cursors and draws only its
+// background (so it can be clicked).
 using System;
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 using Arction.Wpf.Charting.Titles;
 using Arction.Wpf.Charting.Views.ViewXY;
 
@@ -27,6 +30,11 @@ namespace Arction.Wpf.Charting
         {
             if (UpdateLevel > 0)
                 UpdateLevel--;
+        }
+        /// <summary>Fills the chart with Background; without it a click would pass through.</summary>
+        protected override void OnRender(DrawingContext drawingContext)
+        {
+            drawingContext.DrawRectangle(Background, null, new Rect(RenderSize));
         }
         /// <summary>Drops the view's series, axes and cursors.</summary>
         public void Dispose()
