@@ -204,6 +204,9 @@ namespace StripchartV
                 // Unlike Logix, Micro8xx carries the controller address in field 3 of the tag
                 // string. Field 4 must parse as a ushort or ushort.Parse throws into the catch.
                 t.IPAddress = res[3];
+                // The string carries no CPU, rack or slot: the pen takes the browse window's.
+                var s7 = PLCReadLib.Controls.S7Browse.s7Browse.S7;
+                t.CpuType = s7.CpuType; t.Rack = s7.Rack; t.Slot = s7.Slot;
                 ushort df = ushort.Parse(res[4]);
                 t.DataFormat = PLCReadLib.Data.Format.GetFormat(df);
                 t.SetTag(newtag);
@@ -343,6 +346,9 @@ namespace StripchartV
                 t.Label = res[1];
                 t.Tag = res[2];
                 t.IPAddress = res[3];
+                // The string carries no CPU, rack or slot: the pen takes the browse window's.
+                var s7 = PLCReadLib.Controls.S7Browse.s7Browse.S7;
+                t.CpuType = s7.CpuType; t.Rack = s7.Rack; t.Slot = s7.Slot;
                 ushort df = ushort.Parse(res[4]);
                 t.DataFormat = PLCReadLib.Data.Format.GetFormat(df);
                 t.Active = true;
@@ -462,13 +468,14 @@ namespace StripchartV
             
             t.DataType = enumDataType.ModbusTCP;
             t.ModType = mt;
-            t.Active = true;
 
             // Modbus TCP strings carry the tag in field 1 and the server IP in field 2.
             var ao = AddTagString.Split(new char[] { ',' });
             var tm = ao[1];
             t.IPAddress = ao[2];
             t.SetTag(tm);
+            // Switched on last, so a pen added while live subscribes with its address and tag.
+            t.Active = true;
             dgPenSetup.UnselectAll();
             dgPenSetup.UnselectAllCells();
             dgPenSetup.SelectedItem = t;            
@@ -593,7 +600,6 @@ namespace StripchartV
             t.DataType = enumDataType.ModbusRTU;
             t.ModType = mt;
             
-            t.Active = true;
 
             // For RTU, field 2 is the server address. If it is not an integer, the pen keeps its
             // previous ServerAddress.
@@ -602,6 +608,8 @@ namespace StripchartV
             if (int.TryParse(ao[2], out int sa))
                 t.ServerAddress = sa;
             t.SetTag(tm);
+            // Switched on last, so a pen added while live subscribes with its address and tag.
+            t.Active = true;
 
             dgPenSetup.UnselectAll();
             dgPenSetup.UnselectAllCells();

@@ -50,6 +50,8 @@ namespace StripchartV
             dgPenSetup.colIPAddress.Visibility = ip;
             dgPenSetup.colRoutePath.Visibility = logix;
             dgPenSetup.colCpuType.Visibility = dgPenSetup.colRack.Visibility = dgPenSetup.colSlot.Visibility = dgPenSetup.colDataFormat.Visibility = s7;
+            if (types.Contains(enumDataType.SLC500) || types.Contains(enumDataType.PLC5))
+                dgPenSetup.colDataFormat.Visibility = Visibility.Visible;
             dgPenSetup.colModType.Visibility = dgPenSetup.colModFormat.Visibility = dgPenSetup.colModSwap.Visibility = mod;
             dgPenSetup.colServerAddress.Visibility = types.Contains(enumDataType.ModbusRTU) ? Visibility.Visible : Visibility.Collapsed;
 

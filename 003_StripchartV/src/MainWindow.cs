@@ -157,15 +157,13 @@ namespace StripchartV
                                     clsSetup.Setup.LogixItems.Add(logix);
                                 }
                                 // Only Logix pens resolve an unknown format. The browse control's
-                                // shared Logix target is pointed at this pen's controller before
-                                // GetFormat runs, which leaves that target changed afterwards. The
-                                // other controller types subscribe with whatever format the pen
-                                // already has.
+                                // shared Logix target is pointed at this pen's controller while
+                                // GetFormat runs, and back afterwards, since it is also the tab's
+                                // reading connection. The other controller types subscribe with
+                                // whatever format the pen already has.
                                 if (pen.DataFormat == enumFormat.Unknown)
                                 {
-                                    PLCReadLib.Controls.LogixBrowse.logixBrowse.Logix.IPAddress = pen.IPAddress;
-                                    PLCReadLib.Controls.LogixBrowse.logixBrowse.Logix.RoutePath = pen.RoutePath;
-                                    pen.DataFormat = PLCReadLib.Controls.LogixBrowse.logixBrowse.GetFormat(pen.Tag);
+                                    pen.DataFormat = clsSetup.GetLogixFormat(pen);
                                 }
                                 // The tag object is looked up only after Subscribe, so that the
                                 // read handler can be attached to it.
@@ -347,6 +345,9 @@ namespace StripchartV
                         dgPenSetup.colSlot.Visibility = Visibility.Visible;
                         dgPenSetup.colDataFormat.Visibility = Visibility.Visible;
                     }
+                    // SLC500 and PLC5 pens have no browser, so their format is set in the grid too.
+                    if (clsSetup.Setup.Pens.Any(t => t.DataType == enumDataType.SLC500 || t.DataType == enumDataType.PLC5))
+                        dgPenSetup.colDataFormat.Visibility = Visibility.Visible;
 
                     // Type, format and swap columns are shared by Modbus TCP and RTU pens.
                     if (clsSetup.Setup.Pens.Where(t => t.DataType == enumDataType.ModbusTCP || t.DataType == enumDataType.ModbusRTU).ToList().Count() == 0)

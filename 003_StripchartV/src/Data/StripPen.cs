@@ -24,8 +24,13 @@ namespace StripchartV.Data
         public bool Active
         {
             get { return _Active; }
-            set { if (_Active != value) { _Active = value; NotifyPropertyChanged("Active"); } }
+            set { if (_Active != value) { _Active = value; if (value) ActiveTime = DateTime.Now; NotifyPropertyChanged("Active"); } }
         }
+
+        /// <summary>
+        /// When the pen was last switched on; clsSetup.CheckResponse counts no silence before it.
+        /// </summary>
+        public DateTime ActiveTime = DateTime.MinValue;
 
         private enumDataType _DataType;
         public enumDataType DataType

@@ -287,9 +287,10 @@ namespace StripchartV.Data
 
         /// <summary>
         /// Looks the tag's type up on the pen's controller through the Logix browser, whose
-        /// connection is pointed there for the lookup and back afterwards.
+        /// connection is pointed there for the lookup and back afterwards, so the tab's connection
+        /// keeps reading its own controller.
         /// </summary>
-        private static enumFormat GetLogixFormat(StripPen pen)
+        public static enumFormat GetLogixFormat(StripPen pen)
         {
             var logix = LogixBrowse.logixBrowse.Logix;
             string ip = logix.IPAddress, path = logix.RoutePath;
@@ -328,19 +329,24 @@ namespace StripchartV.Data
                     s7.ErrorEvent += Driver_ErrorEvent;
                     S7Items.Add(s7);
                 }
-                s7.DataReceived -= S7_DataReceived;
-                s7.DataReceived += S7_DataReceived;
                 if (!s7.Tags.Any(t => t.Tag == pen.Tag))
                     ok &= s7.Subscribe(pen.Tag, pen.DataFormat);
             }
-            foreach (var s7 in S7Items.Where(t => t.Tags.Count > 0))
+            // Every driver is heard and started, the tab's one too when no pen uses it yet, because
+            // a pen switched on while sampling only subscribes its tag on the driver it finds.
+            foreach (var s7 in S7Items)
+            {
+                s7.DataReceived -= S7_DataReceived;
+                s7.DataReceived += S7_DataReceived;
                 s7.Start();
+            }
             return ok;
         }
 
         /// <summary>
         /// Adds every active Modbus TCP pen's point first and then connects each connection that
-        /// has points once, so a dead server costs one connect timeout, not one per pen.
+        /// has points once, so a dead server costs one connect timeout, not one per pen. A
+        /// connected one is connected again: that re-arms reads a failed read pass stopped.
         /// </summary>
         public bool ModbusTCPSubscribe()
         {
@@ -351,7 +357,7 @@ namespace StripchartV.Data
                     var tcp = TCPConnection(pen);
                     AddModbusItem(tcp.Items, pen, tcp.ServerAddress);
                 });
-            foreach (var tcp in ModbusTCPItems.Where(t => t.Items.Count > 0 && !t.Connected))
+            foreach (var tcp in ModbusTCPItems.Where(t => t.Items.Count > 0))
                 ok &= tcp.Connect();
             return ok;
         }
@@ -361,7 +367,8 @@ namespace StripchartV.Data
             bool ok = true;
             foreach (var pen in Pens.Where(t => t.Active && t.DataType == enumDataType.ModbusRTU))
                 ok &= ModbusSubscribe(pen, () => AddModbusItem(ModbusRTUItem.Items, pen, pen.ServerAddress));
-            if (ModbusRTUItem.Items.Count > 0 && !ModbusRTUItem.Connected)
+            // Connected again when connected, as for TCP, to re-arm reads.
+            if (ModbusRTUItem.Items.Count > 0)
                 ok &= ModbusRTUItem.Connect();
             return ok;
         }
@@ -421,9 +428,12 @@ namespace StripchartV.Data
             AddModbusItem(ModbusRTUItem.Items, pen, pen.ServerAddress);
         }
 
+        /// <summary>
+        /// Reads the pen through a new point in items, in place of the point it had. A tag that is
+        /// no address throws before the old point is dropped.
+        /// </summary>
         private void AddModbusItem(ObservableCollection<ModbusItem> items, StripPen pen, int server)
         {
-            RemoveModbusItem(pen);
             var item = new ModbusItem
             {
                 Address = int.Parse(pen.Tag),
@@ -432,10 +442,27 @@ namespace StripchartV.Data
                 ModSwap = pen.ModSwap,
                 ServerAddress = server
             };
+            RemoveModbusItem(pen);
             item.PropertyChanged += ModbusItem_PropertyChanged;
+            pen.PropertyChanged += ModbusPen_PropertyChanged;
             ModbusPens[item] = pen;
             // Adding rebuilds the connection's read batches.
             items.Add(item);
+        }
+
+        /// <summary>
+        /// A Modbus pen retagged while it is read moves to the new address on the same connection.
+        /// The point holds a copy of the address, so MainWindow's SetReadBatchs alone would keep
+        /// reading the old one.
+        /// </summary>
+        private void ModbusPen_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            var pen = (StripPen)sender;
+            var item = ModbusPens.FirstOrDefault(t => t.Value == pen).Key;
+            if (e.PropertyName != "Tag" || item == null)
+                return;
+            var tcp = ModbusTCPItems.FirstOrDefault(t => t.Items.Contains(item));
+            ModbusSubscribe(pen, () => AddModbusItem(tcp?.Items ?? ModbusRTUItem.Items, pen, tcp?.ServerAddress ?? pen.ServerAddress));
         }
 
         #endregion
@@ -526,6 +553,7 @@ namespace StripchartV.Data
             if (item == null)
                 return;
             item.PropertyChanged -= ModbusItem_PropertyChanged;
+            pen.PropertyChanged -= ModbusPen_PropertyChanged;
             ModbusPens.Remove(item);
             ModbusRTUItem.Items.Remove(item);
             foreach (var tcp in ModbusTCPItems)
@@ -563,6 +591,8 @@ namespace StripchartV.Data
                 ModbusRTUItem.Read();
         }
 
+        private DateTime LastCheck, ResumeTime;
+
         /// <summary>
         /// Marks an active pen ReadFail once its source has given no value for ten scans (at least
         /// five seconds) and reports it; a pen that has values again (or its first) becomes Active.
@@ -572,9 +602,16 @@ namespace StripchartV.Data
             if (!isLive)
                 return;
             double limit = Math.Max(10.0 * ScanRate, 5000.0);
+            // No check for longer than the limit means sampling was paused (no scans): silence
+            // counts from the resume, as the first reads after it are still on their way.
+            if ((DateTime.Now - LastCheck).TotalMilliseconds > limit)
+                ResumeTime = DateTime.Now;
+            LastCheck = DateTime.Now;
             foreach (var pen in ActivePens.ToList())
             {
-                var last = pen.LastRead > StartTime ? pen.LastRead : StartTime;
+                // Silence is counted from the start or resume, or from the switch-on of a pen
+                // switched on while sampling, or from its last value.
+                var last = new[] { pen.LastRead, pen.ActiveTime, StartTime, ResumeTime }.Max();
                 if ((DateTime.Now - last).TotalMilliseconds > limit)
                 {
                     if (pen.ReadState != PlotPen.enumReadState.ReadFail)
