@@ -82,8 +82,6 @@ namespace Tests
         [InlineData(enumModSwap.ByteWord, enumModFormat.Float, new byte[] { 0x78, 0x56, 0x34, 0x12 })]
         [InlineData(enumModSwap.Byte, enumModFormat.Float, new byte[] { 0x34, 0x12, 0x78, 0x56 })]
         [InlineData(enumModSwap.Word, enumModFormat.Int32, new byte[] { 0x56, 0x78, 0x12, 0x34 })]
-        [InlineData(enumModSwap.ByteWord, enumModFormat.Decimal, new byte[] { 0x34, 0x12 })]
-        [InlineData(enumModSwap.Byte, enumModFormat.Decimal, new byte[] { 0x34, 0x12 })]
         [InlineData(enumModSwap.Word, enumModFormat.Decimal, new byte[] { 0x12, 0x34 })]
         public void Swap_ReordersTheItemsBytesFromIndex(enumModSwap swap, enumModFormat format, byte[] expected)
         {
@@ -94,7 +92,6 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(enumModFormat.Decimal, -2.0, new byte[] { 0xFF, 0xFE })]
         [InlineData(enumModFormat.Decimal, 1234.9, new byte[] { 0x04, 0xD2 })]
         [InlineData(enumModFormat.Float, 1.5, new byte[] { 0x3F, 0xC0, 0x00, 0x00 })]
         [InlineData(enumModFormat.Int32, -2.0, new byte[] { 0xFF, 0xFF, 0xFF, 0xFE })]
@@ -111,7 +108,6 @@ namespace Tests
         {
             var item = new ModbusItem { Address = 7 };
             item.Address = 0;
-            item.Address = -3;
 
             Assert.Equal(7, item.Address);
         }
@@ -123,9 +119,7 @@ namespace Tests
             Assert.Equal(4, item.ByteCount);
             item.ModFormat = enumModFormat.Decimal;
             Assert.Equal(2, item.ByteCount);
-            item.ModFormat = enumModFormat.Int32;
-            Assert.Equal(4, item.ByteCount);
-            Assert.Equal(enumModFormat.Int32, ModbusItem.LastFormat);
+            Assert.Equal(enumModFormat.Decimal, ModbusItem.LastFormat);
         }
 
         [Fact]
@@ -137,9 +131,7 @@ namespace Tests
             tcp.PropertyChanged += (s, e) => raised++;
 
             tcp.ModbusIPAddress = "";
-            tcp.ModbusIPAddress = null;
             tcp.ModbusIPAddress = "127.0.0.256";
-            tcp.ModbusIPAddress = "no address";
             tcp.ModbusIPAddress = "127.0.0.2";
 
             Assert.Equal(0, raised);

@@ -52,21 +52,17 @@ namespace Tests
         }
 
         [Fact]
-        public void ServerValueChange_ReachesItemAndDataChange()
+        public void ServerValueChange_ReachesSubscribedItemOnly()
         {
-            var seen = new List<(string, double, int)>();
-            OPCRead.DataChangeHandler h = (tag, value, quality, time) => seen.Add((tag, value, quality));
-            opc.DataChange += h;
-            try
-            {
-                opc.Run(new List<string> { "Line1.Speed" });
-                server.SetValue("Line1.Speed", 12.5);
-                server.SetValue("Line1.Temp", 99.0);   // not subscribed
-                opc.RemoveItems(new List<string> { "Line1.Speed" });
-                server.SetValue("Line1.Speed", 13.0);  // no longer subscribed
-            }
-            finally { opc.DataChange -= h; }
-            Assert.Equal(new[] { ("Line1.Speed", 10.0, 192), ("Line1.Speed", 12.5, 192) }, seen);
+            opc.Run(new List<string> { "Line1.Speed" });
+            Assert.Equal(10, opc.Items["Line1.Speed"].Value);
+            server.SetValue("Line1.Speed", 12.5, 0);
+            server.SetValue("Line1.Temp", 99.0);   // not subscribed
+            Assert.Equal(12.5, opc.Items["Line1.Speed"].Value);
+            Assert.Equal(0, opc.Items["Line1.Speed"].Quality);
+            Assert.Equal(new[] { "Line1.Speed" }, opc.Items.Keys);
+            opc.RemoveItems(new List<string> { "Line1.Speed" });
+            server.SetValue("Line1.Speed", 13.0);  // no longer subscribed
             Assert.Empty(opc.Items);
         }
 

@@ -180,8 +180,8 @@ namespace PLCReadLibTests
 		[Fact]
 		public void IPAddressChangeClearsTreeAndStoresFavouritePerType()
 		{
-			RegistryTools.SetFavIP("0.0.0.0", "Logix");
-			RegistryTools.SetFavIP("0.0.0.0", "Micro8xx");
+			RegistryTools.SetFavIP("127.0.0.2", "Logix");
+			RegistryTools.SetFavIP("127.0.0.2", "Micro8xx");
 			Logix logix = new Logix() { PlcType = PlcType.Micro800 };
 			logix.TopItem.Items.Add(new TVItem("Old", "Old", true));
 
@@ -190,7 +190,7 @@ namespace PLCReadLibTests
 			Assert.Empty(logix.TopItem.Items);
 			Assert.Equal(IP, logix.TopItem.Label);
 			Assert.Equal(IP, RegistryTools.GetFavIP("Micro8xx"));
-			Assert.Equal("0.0.0.0", RegistryTools.GetFavIP("Logix"));
+			Assert.Equal("127.0.0.2", RegistryTools.GetFavIP("Logix"));
 		}
 
 		[Fact]

@@ -15,13 +15,11 @@ namespace OPC
     {
         public double Value { get; }
         public int Quality { get; }
-        public DateTime Time { get; }
 
-        public OPCValue(double value, int quality, DateTime time)
+        public OPCValue(double value, int quality)
         {
             Value = value;
             Quality = quality;
-            Time = time;
         }
     }
 
@@ -48,11 +46,6 @@ namespace OPC
         /// The server refused an item; Tag is the tag as given to AddItems.
         /// </summary>
         public event OPCErrorHandler AddItemError;
-        public delegate void DataChangeHandler(string Tag, double Value, int Quality, DateTime Time);
-        /// <summary>
-        /// A subscribed item changed; Items already holds the new value.
-        /// </summary>
-        public event DataChangeHandler DataChange;
         public event PropertyChangedEventHandler PropertyChanged;
 
         private readonly OPCServer server = new OPCServer();
@@ -179,8 +172,8 @@ namespace OPC
                         subscribed[tag] = item;
                         handles[item.ClientHandle] = tag;
                         // Quality 0 until the item's first value is stored.
-                        values[tag] = new OPCValue(0, 0, DateTime.MinValue);
-                        Store(tag, item.Value, item.Quality, item.TimeStamp);
+                        values[tag] = new OPCValue(0, 0);
+                        Store(tag, item.Value, item.Quality);
                     }
                     catch (OPCException ex)
                     {
@@ -229,7 +222,7 @@ namespace OPC
             return leaves ? browser.ShowLeafs(path) : browser.ShowBranches(path);
         }
 
-        private void Group_DataChange(int ClientHandle, object Value, int Quality, DateTime TimeStamp)
+        private void Group_DataChange(int ClientHandle, object Value, int Quality)
         {
             string tag;
             lock (subscribed)
@@ -237,16 +230,15 @@ namespace OPC
                 // An item removed while its change was on the way is skipped.
                 if (!handles.TryGetValue(ClientHandle, out tag)) return;
             }
-            Store(tag, Value, Quality, TimeStamp);
+            Store(tag, Value, Quality);
         }
 
         /// <summary>
-        /// Stores the value the server sent for a subscribed tag and raises DataChange. A value
-        /// that is not a number raises OPCErrorEvent instead. On the server's thread the events
-        /// are raised outside the lock, so a handler that waits for the UI thread cannot block the
-        /// UI thread's calls.
+        /// Stores the value the server sent for a subscribed tag. A value that is not a number
+        /// raises OPCErrorEvent instead, outside the lock, so a handler that waits for the UI
+        /// thread cannot block the UI thread's calls.
         /// </summary>
-        private void Store(string tag, object value, int quality, DateTime time)
+        private void Store(string tag, object value, int quality)
         {
             double v;
             try
@@ -261,9 +253,8 @@ namespace OPC
             lock (subscribed)
             {
                 if (!subscribed.ContainsKey(tag)) return;
-                values[tag] = new OPCValue(v, quality, time);
+                values[tag] = new OPCValue(v, quality);
             }
-            DataChange?.Invoke(tag, v, quality, time);
         }
 
         private void OnPropertyChanged(string name)

@@ -34,9 +34,8 @@ namespace StripchartV.Controls
         /// </summary>
         public event ItemDropHandler ItemDrop;
 
-        public readonly DataGridColumn colActive, colLabel, colDataType, colTag, colBrowse, colIPAddress, colRoutePath,
-            colCpuType, colRack, colSlot, colDataFormat, colModType, colModFormat, colModSwap, colServerAddress,
-            colGroup, colLine, colTrigger, colTriggerValue, colTriggerStatus;
+        public readonly DataGridColumn colIPAddress, colRoutePath, colCpuType, colRack, colSlot, colDataFormat, colModType,
+            colModFormat, colModSwap, colServerAddress, colLine, colTrigger, colTriggerValue, colTriggerStatus;
 
         /// <summary>
         /// Tag/Label text the rows must contain (case ignored); empty shows every pen.
@@ -67,15 +66,15 @@ namespace StripchartV.Controls
             CanUserAddRows = true;
             AllowDrop = true;
             Drop += DgPenSetup_Drop;
-            colActive = Add(new DataGridCheckBoxColumn { Header = "Active", Binding = Bind("Active") });
-            colLabel = Text("Label", "Label");
-            colDataType = Combo("Type", "DataType", typeof(enumDataType));
-            colTag = Text("Tag", "Tag");
+            Add(new DataGridCheckBoxColumn { Header = "Active", Binding = Bind("Active") });
+            Text("Label", "Label");
+            Combo("Type", "DataType", typeof(enumDataType));
+            Text("Tag", "Tag");
             var button = new FrameworkElementFactory(typeof(Button));
             button.SetValue(ContentControl.ContentProperty, "...");
             button.SetValue(ToolTipProperty, "Browse");
             button.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(Browse_Click));
-            colBrowse = Add(new DataGridTemplateColumn { CellTemplate = new DataTemplate { VisualTree = button } });
+            Add(new DataGridTemplateColumn { CellTemplate = new DataTemplate { VisualTree = button } });
             colIPAddress = Text("IP Address", "IPAddress");
             colRoutePath = Text("Path", "RoutePath");
             colCpuType = Combo("CPU", "CpuType", typeof(S7.Net.CpuType));
@@ -89,8 +88,7 @@ namespace StripchartV.Controls
             var expand = new Button { MinWidth = 18, ToolTip = "Expand or collapse all groups" };
             expand.SetBinding(ContentControl.ContentProperty, new Binding("ExpAllString") { Source = this });
             expand.Click += (s, e) => ExpAllString = ExpAllString == "-" ? "+" : "-";
-            colGroup = Text("Group", "Group");
-            colGroup.Header = new StackPanel { Orientation = Orientation.Horizontal, Children = { expand, new TextBlock { Text = " Group" } } };
+            Text("Group", "Group").Header = new StackPanel { Orientation = Orientation.Horizontal, Children = { expand, new TextBlock { Text = " Group" } } };
             // The pen's line as it is drawn, in the pen's colour.
             colLine = Add(new DataGridTemplateColumn { Header = "Line", MinWidth = 40, CellTemplate = (DataTemplate)XamlReader.Parse(
                 "<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'><Rectangle Height='3' Margin='4,0'>" +

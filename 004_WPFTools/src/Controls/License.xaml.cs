@@ -9,10 +9,6 @@ namespace WPFTools.Controls
     /// </summary>
     public partial class License : Window
     {
-        /// <summary>
-        /// Who the copy is licensed to; null while unlicensed.
-        /// </summary>
-        public string Licensee { get; private set; }
         public bool isLicensed { get; private set; }
 
         public License()
@@ -25,7 +21,6 @@ namespace WPFTools.Controls
         /// </summary>
         public void SetLicense(string name)
         {
-            Licensee = name;
             isLicensed = true;
             tbStatus.Text = "Licensed to " + name;
         }

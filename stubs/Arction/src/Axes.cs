@@ -1,4 +1,5 @@
-// Stand-in for Arction LightningChart's Axes namespace: axes hold their range, draw nothing.
+// Stand-in for Arction LightningChart's Axes namespace: axes hold their range, draw nothing and
+// have nothing to free.
 using System;
 
 namespace Arction.Wpf.Charting.Axes
@@ -9,16 +10,15 @@ namespace Arction.Wpf.Charting.Axes
         public double Minimum { get; set; }
         public double Maximum { get; set; } = 10;
         public string Title { get; set; } = "";
-        public bool IsDisposed { get; private set; }
 
         public void SetRange(double minimum, double maximum)
         {
             Minimum = minimum;
             Maximum = maximum;
         }
+        /// <summary>Nothing to free: the stand-in axis holds no renderer resources.</summary>
         public void Dispose()
         {
-            IsDisposed = true;
         }
     }
     public class AxisX : AxisBase { }

@@ -11,25 +11,24 @@ using Arction.Wpf.Charting.Views.ViewXY;
 namespace Arction.Wpf.Charting
 {
     /// <summary>
-    /// The chart control: a title and one XY view. Updates between BeginUpdate and EndUpdate are
-    /// counted so nested pairs end together.
+    /// The chart control: a title and one XY view. It redraws when the last open BeginUpdate is
+    /// ended.
     /// </summary>
     public class LightningChart : Control, IDisposable
     {
         public ChartTitle Title { get; } = new ChartTitle();
         public ViewXY ViewXY { get; } = new ViewXY();
         /// <summary>Open BeginUpdate calls not yet ended.</summary>
-        public int UpdateLevel { get; private set; }
-        public bool IsDisposed { get; private set; }
+        private int updateLevel;
 
         public void BeginUpdate()
         {
-            UpdateLevel++;
+            updateLevel++;
         }
         public void EndUpdate()
         {
-            if (UpdateLevel > 0)
-                UpdateLevel--;
+            if (updateLevel > 0 && --updateLevel == 0)
+                InvalidateVisual();
         }
         /// <summary>Fills the chart with Background; without it a click would pass through.</summary>
         protected override void OnRender(DrawingContext drawingContext)
@@ -42,7 +41,6 @@ namespace Arction.Wpf.Charting
             ViewXY.PointLineSeries.Clear();
             ViewXY.YAxes.Clear();
             ViewXY.LineSeriesCursors.Clear();
-            IsDisposed = true;
         }
     }
 }

@@ -22,7 +22,6 @@ namespace Arction.Wpf.Charting.SeriesXY
         public AxisY AxisY { get; set; }
         public string Title { get; set; } = "";
         public bool Visible { get; set; } = true;
-        public bool IsDisposed { get; private set; }
 
         /// <summary>Appends points after the last one.</summary>
         public void AddPoints(SeriesPoint[] points, bool invalidateChart)
@@ -39,7 +38,6 @@ namespace Arction.Wpf.Charting.SeriesXY
         public void Dispose()
         {
             Clear();
-            IsDisposed = true;
         }
     }
 }

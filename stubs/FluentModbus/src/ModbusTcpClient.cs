@@ -14,14 +14,6 @@ namespace FluentModbus
         private ushort transactionId;
 
         /// <summary>
-        /// Connects to port 502, the Modbus TCP port.
-        /// </summary>
-        public void Connect(IPAddress remoteIpAddress)
-        {
-            Connect(new IPEndPoint(remoteIpAddress, 502));
-        }
-
-        /// <summary>
         /// Connects to the endpoint's address and port; an open connection is closed first.
         /// </summary>
         public void Connect(IPEndPoint remoteEndpoint)

@@ -11,7 +11,7 @@ namespace OPCAutomation
     /// <summary>
     /// Raised for one item of a subscribed group when its server program changes the value.
     /// </summary>
-    public delegate void DataChangeHandler(int ClientHandle, object Value, int Quality, DateTime TimeStamp);
+    public delegate void DataChangeHandler(int ClientHandle, object Value, int Quality);
 
     /// <summary>
     /// A call the server refuses: unknown server, unknown item or no connection.
@@ -60,7 +60,7 @@ namespace OPCAutomation
         /// </summary>
         public void DefineItem(string itemId, object value)
         {
-            Space[itemId] = new OPCItem(itemId, 0) { Value = value, Quality = 192, TimeStamp = DateTime.Now };
+            Space[itemId] = new OPCItem(itemId, 0) { Value = value, Quality = 192 };
         }
 
         /// <summary>
@@ -72,7 +72,6 @@ namespace OPCAutomation
             if (!Space.TryGetValue(itemId, out OPCItem state)) throw new OPCException($"Unknown item '{itemId}'");
             state.Value = value;
             state.Quality = quality;
-            state.TimeStamp = DateTime.Now;
             foreach (OPCGroup g in Groups.Where(t => t.IsSubscribed).ToList())
                 g.Update(state);
         }
@@ -176,7 +175,7 @@ namespace OPCAutomation
         public OPCItem AddItem(string itemId, int clientHandle)
         {
             if (!Program.Space.TryGetValue(itemId, out OPCItem state)) throw new OPCException($"Unknown item '{itemId}'");
-            var item = new OPCItem(itemId, clientHandle) { Value = state.Value, Quality = state.Quality, TimeStamp = state.TimeStamp };
+            var item = new OPCItem(itemId, clientHandle) { Value = state.Value, Quality = state.Quality };
             items.Add(item);
             return item;
         }
@@ -189,8 +188,7 @@ namespace OPCAutomation
             {
                 item.Value = state.Value;
                 item.Quality = state.Quality;
-                item.TimeStamp = state.TimeStamp;
-                DataChange?.Invoke(item.ClientHandle, item.Value, item.Quality, item.TimeStamp);
+                DataChange?.Invoke(item.ClientHandle, item.Value, item.Quality);
             }
         }
     }
@@ -204,7 +202,6 @@ namespace OPCAutomation
         public int ClientHandle { get; }
         public object Value { get; internal set; }
         public int Quality { get; internal set; }
-        public DateTime TimeStamp { get; internal set; }
 
         internal OPCItem(string itemId, int clientHandle)
         {

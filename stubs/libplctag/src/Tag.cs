@@ -10,7 +10,7 @@ using libplctag.DataTypes;
 
 namespace libplctag
 {
-	public enum PlcType { ControlLogix, Plc5, Slc500, LogixPccc, Micro800, MicroLogix }
+	public enum PlcType { ControlLogix, Plc5, Slc500, Micro800 }
 
 	public enum Protocol { ab_eip }
 
