@@ -41,19 +41,7 @@ namespace StripchartV
             if (clsSetup.Setup.UnitBrush != null)
                 sbFooter.Background = clsSetup.Setup.UnitBrush;
 
-            // The same rules as the DataType branch of Pen_PropertyChanged, for all loaded pens.
-            var types = clsSetup.Setup.Pens.Select(t => t.DataType).ToList();
-            Visibility ip = types.Any(t => t != enumDataType.OPC && t != enumDataType.ModbusRTU) ? Visibility.Visible : Visibility.Collapsed;
-            Visibility logix = types.Contains(enumDataType.Logix) ? Visibility.Visible : Visibility.Collapsed;
-            Visibility s7 = types.Contains(enumDataType.S7) ? Visibility.Visible : Visibility.Collapsed;
-            Visibility mod = types.Any(t => t == enumDataType.ModbusTCP || t == enumDataType.ModbusRTU) ? Visibility.Visible : Visibility.Collapsed;
-            dgPenSetup.colIPAddress.Visibility = ip;
-            dgPenSetup.colRoutePath.Visibility = logix;
-            dgPenSetup.colCpuType.Visibility = dgPenSetup.colRack.Visibility = dgPenSetup.colSlot.Visibility = dgPenSetup.colDataFormat.Visibility = s7;
-            if (types.Contains(enumDataType.SLC500) || types.Contains(enumDataType.PLC5))
-                dgPenSetup.colDataFormat.Visibility = Visibility.Visible;
-            dgPenSetup.colModType.Visibility = dgPenSetup.colModFormat.Visibility = dgPenSetup.colModSwap.Visibility = mod;
-            dgPenSetup.colServerAddress.Visibility = types.Contains(enumDataType.ModbusRTU) ? Visibility.Visible : Visibility.Collapsed;
+            ShowPenColumns();
 
             // MakePlot rebuilds the plot pen lists on the next plot tab shown.
             clsSetup.Setup.isDirty = true;
@@ -147,9 +135,7 @@ namespace StripchartV
                         }
                         clsSetup.Setup.Plots.Add(plot);
                     }
-                    var points = clsSetup.Setup.Pens.SelectMany(t => t.PointLineSeries.Points).ToList();
-                    StripPen.XMax = points.Count > 0 ? points.Max(t => t.X) : 0.0;
-                    Buffer = clsSetup.Setup.Pens.Select(t => t.PointLineSeries.PointCount).DefaultIfEmpty().Max();
+                    FitLoadedData();
                     // Saved plot pens keep their ranges (MakePlot would fit them to the data); a
                     // file without any is fitted.
                     clsSetup.Setup.isAutoScaleReqd = !clsSetup.Setup.Plots.Any(t => t.PlotPens.Count > 0);
@@ -164,6 +150,17 @@ namespace StripchartV
                 MessageBox.Show(ex.Message, "Open " + Filename);
                 Filename = "null";
             }
+        }
+
+        /// <summary>
+        /// After samples are loaded (Open, Import): XMax is the latest sample and the buffer holds
+        /// the longest pen.
+        /// </summary>
+        private void FitLoadedData()
+        {
+            var points = clsSetup.Setup.Pens.SelectMany(t => t.PointLineSeries.Points).ToList();
+            StripPen.XMax = points.Count > 0 ? points.Max(t => t.X) : 0.0;
+            Buffer = clsSetup.Setup.Pens.Select(t => t.PointLineSeries.PointCount).DefaultIfEmpty().Max();
         }
 
         private static double ParseNumber(string s)
@@ -449,9 +446,7 @@ namespace StripchartV
                 }
                 if (first != null)
                     clsSetup.Setup.StartTime = LightPlot.XSpan.StartTime = first.Value;
-                var points = clsSetup.Setup.Pens.SelectMany(p => p.PointLineSeries.Points).ToList();
-                StripPen.XMax = points.Count > 0 ? points.Max(p => p.X) : 0.0;
-                Buffer = clsSetup.Setup.Pens.Select(p => p.PointLineSeries.PointCount).DefaultIfEmpty().Max();
+                FitLoadedData();
                 clsSetup.Setup.isAutoScaleReqd = true;
                 ChartControl.chartControl.XSpan.AutoScale();
             }

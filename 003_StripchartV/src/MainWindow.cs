@@ -33,6 +33,69 @@ namespace StripchartV
 
 
         /// <summary>
+        /// Shows the grid columns that the pens' types use: on a pen's DataType change and for a
+        /// new or opened setup.
+        /// </summary>
+        void ShowPenColumns()
+        {
+            //check pens for IP or Port display
+            if (clsSetup.Setup.Pens.Count(t => t.DataType != enumDataType.OPC && t.DataType != enumDataType.ModbusRTU) == 0)
+                dgPenSetup.colIPAddress.Visibility = Visibility.Collapsed;
+            else
+                dgPenSetup.colIPAddress.Visibility = Visibility.Visible;
+
+            // The route path column is needed only for Logix pens.
+            if (clsSetup.Setup.Pens.Count(t => t.DataType == enumDataType.Logix) == 0)
+                dgPenSetup.colRoutePath.Visibility = Visibility.Collapsed;
+            else
+                dgPenSetup.colRoutePath.Visibility = Visibility.Visible;
+
+            // CPU type, rack, slot and data format are shown together, and only while at
+            // least one S7 pen exists.
+            if (clsSetup.Setup.Pens.Count(t => t.DataType == enumDataType.S7) == 0)
+            {
+                dgPenSetup.colCpuType.Visibility = Visibility.Collapsed;
+                dgPenSetup.colRack.Visibility = Visibility.Collapsed;
+                dgPenSetup.colSlot.Visibility = Visibility.Collapsed;
+                dgPenSetup.colDataFormat.Visibility = Visibility.Collapsed;
+            }
+            else
+            {
+                dgPenSetup.colCpuType.Visibility = Visibility.Visible;
+                dgPenSetup.colRack.Visibility = Visibility.Visible;
+                dgPenSetup.colSlot.Visibility = Visibility.Visible;
+                dgPenSetup.colDataFormat.Visibility = Visibility.Visible;
+            }
+            // SLC500 and PLC5 pens have no browser, so their format is set in the grid too.
+            if (clsSetup.Setup.Pens.Any(t => t.DataType == enumDataType.SLC500 || t.DataType == enumDataType.PLC5))
+                dgPenSetup.colDataFormat.Visibility = Visibility.Visible;
+
+            // Type, format and swap columns are shared by Modbus TCP and RTU pens.
+            if (clsSetup.Setup.Pens.Where(t => t.DataType == enumDataType.ModbusTCP || t.DataType == enumDataType.ModbusRTU).ToList().Count() == 0)
+            {
+                dgPenSetup.colModType.Visibility = Visibility.Collapsed;
+                dgPenSetup.colModFormat.Visibility = Visibility.Collapsed;
+                dgPenSetup.colModSwap.Visibility = Visibility.Collapsed;
+            }
+            else
+            {
+                dgPenSetup.colModType.Visibility = Visibility.Visible;
+                dgPenSetup.colModFormat.Visibility = Visibility.Visible;
+                dgPenSetup.colModSwap.Visibility = Visibility.Visible;
+            }
+
+            // The server address column is needed only for Modbus RTU pens.
+            if (clsSetup.Setup.Pens.Count(t => t.DataType == enumDataType.ModbusRTU) == 0)
+            {
+                dgPenSetup.colServerAddress.Visibility = Visibility.Collapsed;
+            }
+            else
+            {
+                dgPenSetup.colServerAddress.Visibility = Visibility.Visible;
+            }
+        }
+
+        /// <summary>
         /// Handles property changes from every pen. "Active" starts or stops reading, "isTriggered"
         /// runs the trigger check, "DataType" resets the pen and updates which grid columns are
         /// shown, "Tag" updates the subscriptions, and "DataFormat" updates S7 items in place. Any
@@ -293,17 +356,6 @@ namespace StripchartV
                         pen1.Active = false;
                     // The read state is reset whether or not the chart is live.
                     pen1.ReadState = PlotPen.enumReadState.Inactive;
-                    //check pens for IP or Port display
-                    if (clsSetup.Setup.Pens.Count(t => t.DataType != enumDataType.OPC && t.DataType != enumDataType.ModbusRTU) == 0)
-                        dgPenSetup.colIPAddress.Visibility = Visibility.Collapsed;
-                    else
-                        dgPenSetup.colIPAddress.Visibility = Visibility.Visible;
-
-                    // The route path column is needed only for Logix pens.
-                    if (clsSetup.Setup.Pens.Count(t => t.DataType == enumDataType.Logix) == 0)
-                        dgPenSetup.colRoutePath.Visibility = Visibility.Collapsed;
-                    else
-                        dgPenSetup.colRoutePath.Visibility = Visibility.Visible;
                     if (pen1.DataType == enumDataType.Logix)
                     {
                         // A pen of the new type takes the IP address of the first connection of
@@ -329,49 +381,7 @@ namespace StripchartV
                         pen1.IPAddress = clsSetup.Setup.S7Items[0].IPAddress;
                     }
 
-                    // CPU type, rack, slot and data format are shown together, and only while at
-                    // least one S7 pen exists.
-                    if (clsSetup.Setup.Pens.Count(t => t.DataType == enumDataType.S7) == 0)
-                    {
-                        dgPenSetup.colCpuType.Visibility = Visibility.Collapsed;
-                        dgPenSetup.colRack.Visibility = Visibility.Collapsed;
-                        dgPenSetup.colSlot.Visibility = Visibility.Collapsed;
-                        dgPenSetup.colDataFormat.Visibility = Visibility.Collapsed;
-                    }
-                    else
-                    {
-                        dgPenSetup.colCpuType.Visibility = Visibility.Visible;
-                        dgPenSetup.colRack.Visibility = Visibility.Visible;
-                        dgPenSetup.colSlot.Visibility = Visibility.Visible;
-                        dgPenSetup.colDataFormat.Visibility = Visibility.Visible;
-                    }
-                    // SLC500 and PLC5 pens have no browser, so their format is set in the grid too.
-                    if (clsSetup.Setup.Pens.Any(t => t.DataType == enumDataType.SLC500 || t.DataType == enumDataType.PLC5))
-                        dgPenSetup.colDataFormat.Visibility = Visibility.Visible;
-
-                    // Type, format and swap columns are shared by Modbus TCP and RTU pens.
-                    if (clsSetup.Setup.Pens.Where(t => t.DataType == enumDataType.ModbusTCP || t.DataType == enumDataType.ModbusRTU).ToList().Count() == 0)
-                    {
-                        dgPenSetup.colModType.Visibility = Visibility.Collapsed;
-                        dgPenSetup.colModFormat.Visibility = Visibility.Collapsed;
-                        dgPenSetup.colModSwap.Visibility = Visibility.Collapsed;
-                    }
-                    else
-                    {
-                        dgPenSetup.colModType.Visibility = Visibility.Visible;
-                        dgPenSetup.colModFormat.Visibility = Visibility.Visible;
-                        dgPenSetup.colModSwap.Visibility = Visibility.Visible;
-                    }
-
-                    // The server address column is needed only for Modbus RTU pens.
-                    if (clsSetup.Setup.Pens.Count(t => t.DataType == enumDataType.ModbusRTU) == 0)
-                    {
-                        dgPenSetup.colServerAddress.Visibility = Visibility.Collapsed;
-                    }
-                    else
-                    {
-                        dgPenSetup.colServerAddress.Visibility = Visibility.Visible;
-                    }
+                    ShowPenColumns();
                 }
                 else if (clsSetup.Setup.isLive && e.PropertyName == "Tag")
                 {
