@@ -163,23 +163,25 @@ namespace OPC
             if (group == null) return;
             foreach (string tag in tags.Distinct())
             {
+                OPCItem item;
                 lock (subscribed)
                 {
                     if (subscribed.ContainsKey(tag)) continue;
                     try
                     {
-                        OPCItem item = group.AddItem(tag, ++nextHandle);
+                        item = group.AddItem(tag, ++nextHandle);
                         subscribed[tag] = item;
                         handles[item.ClientHandle] = tag;
                         // Quality 0 until the item's first value is stored.
                         values[tag] = new OPCValue(0, 0);
-                        Store(tag, item.Value, item.Quality);
                     }
                     catch (OPCException ex)
                     {
                         AddItemError?.Invoke(tag, "Add Item Error", ex.Message);
+                        continue;
                     }
                 }
+                Store(tag, item.Value, item.Quality);
             }
         }
 
