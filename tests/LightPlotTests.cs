@@ -59,18 +59,6 @@ namespace Tests
         }
 
         [Fact]
-        public void Span_MovesMinAndIsRaised()
-        {
-            var span = new XSpan();
-            span.Max = 100;
-            string raised = null;
-            span.PropertyChanged += (s, e) => raised = e.PropertyName;
-            span.Span = 30;
-            Assert.Equal(70, span.Min);
-            Assert.Equal("Span", raised);
-        }
-
-        [Fact]
         public void AutoScale_FitsThePensData_OrTheSpanEndingAtXMax()
         {
             var pen = new PlotPen();

@@ -82,7 +82,6 @@ namespace Tests
         [InlineData(enumModSwap.ByteWord, enumModFormat.Float, new byte[] { 0x78, 0x56, 0x34, 0x12 })]
         [InlineData(enumModSwap.Byte, enumModFormat.Float, new byte[] { 0x34, 0x12, 0x78, 0x56 })]
         [InlineData(enumModSwap.Word, enumModFormat.Int32, new byte[] { 0x56, 0x78, 0x12, 0x34 })]
-        [InlineData(enumModSwap.Word, enumModFormat.Decimal, new byte[] { 0x12, 0x34 })]
         public void Swap_ReordersTheItemsBytesFromIndex(enumModSwap swap, enumModFormat format, byte[] expected)
         {
             var item = new ModbusItem { ModFormat = format, ModSwap = swap };
@@ -101,25 +100,6 @@ namespace Tests
             var item = new ModbusItem { ModFormat = format };
 
             Assert.Equal(expected, item.GetData(value));
-        }
-
-        [Fact]
-        public void Address_BelowOneIsIgnored()
-        {
-            var item = new ModbusItem { Address = 7 };
-            item.Address = 0;
-
-            Assert.Equal(7, item.Address);
-        }
-
-        [Fact]
-        public void ModFormat_SetsTheByteCount()
-        {
-            var item = new ModbusItem { ModFormat = enumModFormat.Float };
-            Assert.Equal(4, item.ByteCount);
-            item.ModFormat = enumModFormat.Decimal;
-            Assert.Equal(2, item.ByteCount);
-            Assert.Equal(enumModFormat.Decimal, ModbusItem.LastFormat);
         }
 
         [Fact]

@@ -135,6 +135,9 @@ namespace Modbus
                 LastSwap = value;
             }
         }
+        public ModbusItem()
+        {
+        }
         /// <summary>
         /// Copies ByteCount bytes starting at Index. None keeps their order. ByteWord reverses
         /// them, e.g. 12 34 56 78 becomes 78 56 34 12, the little-endian order BitConverter reads

@@ -66,6 +66,11 @@ namespace Modbus
 
             tvBrowse.Init(Server);
         }
+        private void btnModbusPing_Click(object sender, RoutedEventArgs e)
+        {
+
+        } // btnModbusPing_Click
+
         private void btnModbusRTUConnect_Click(object sender, RoutedEventArgs e)
         {
             try
@@ -95,7 +100,7 @@ namespace Modbus
         private void TvBrowse_MouseDoubleClick(object sender, EventArgs e)
         {
             TVItem Item = sender as TVItem;
-            if (Item == null) return;
+            if (Item == null || !Item.isItem) return;
             string Type = "";
             if (Item.ItemID == "MODDI") Type = "MODRDI";
             else if (Item.ItemID == "MODC") Type = "MODRC";
@@ -109,7 +114,7 @@ namespace Modbus
         /// </summary>
         private void TvBrowse_ItemDrag(object sender, EventArgs e)
         {
-            var s = tvBrowse.AllItems.Where(t => t.isSelected == true);
+            var s = tvBrowse.AllItems.Where(t => t.isSelected == true && t.isItem);
             if (s.Count() < 1) return;
             var item = s.First();
             string Tag = "";

@@ -135,7 +135,7 @@ namespace Modbus
         private void TvBrowse_MouseDoubleClick(object sender, EventArgs e)
         {
             TVItem Item = sender as TVItem;
-            if (Item == null) return;
+            if (Item == null || !Item.isItem) return;
             string Type = "";
             if (Item.ItemID == "MODDI") Type = "MODTDI";
             else if (Item.ItemID == "MODC") Type = "MODTC";
@@ -149,7 +149,7 @@ namespace Modbus
         /// </summary>
         private void TvBrowse_ItemDrag(object sender, EventArgs e)
         {
-            var s = tvBrowse.AllItems.Where(t => t.isSelected == true);
+            var s = tvBrowse.AllItems.Where(t => t.isSelected == true && t.isItem);
             if (s.Count() < 1) return;
             var item = s.First();
             string Tag = "";

@@ -204,9 +204,6 @@ namespace StripchartV
                 // Unlike Logix, Micro8xx carries the controller address in field 3 of the tag
                 // string. Field 4 must parse as a ushort or ushort.Parse throws into the catch.
                 t.IPAddress = res[3];
-                // The string carries no CPU, rack or slot: the pen takes the browse window's.
-                var s7 = PLCReadLib.Controls.S7Browse.s7Browse.S7;
-                t.CpuType = s7.CpuType; t.Rack = s7.Rack; t.Slot = s7.Slot;
                 ushort df = ushort.Parse(res[4]);
                 t.DataFormat = PLCReadLib.Data.Format.GetFormat(df);
                 t.SetTag(newtag);

@@ -452,9 +452,6 @@ namespace StripchartV
 			{
 				Pen.ClearData(ChartControl.chartControl.XAxis.Minimum,ChartControl.chartControl.XAxis.Maximum);
 			}
-			// The new StartTime is the absolute time of the kept range's left edge. Example: a
-			// 10:00:00 start and a minimum of 120 s give 10:02:00.
-			Setup.StartTime = Setup.StartTime.AddSeconds(ChartControl.chartControl.XAxis.Minimum);
 			ChartControl.chartControl.XSpan.Max = ChartControl.chartControl.XAxis.Maximum;
 			ChartControl.chartControl.XSpan.Min = ChartControl.chartControl.XAxis.Minimum;
 			ChartControl.chartControl.CursorSelect.Reset();
@@ -828,6 +825,8 @@ namespace StripchartV
 			dgPenSetup = new dgPenSetup();
 			Grid.SetRow(dgPenSetup,2);
 			grdSetup.Children.Add(dgPenSetup);
+			// Ctrl+C in the grid copies pens, not the DataGrid's own cell text.
+			dgPenSetup.CommandBindings.Add(new CommandBinding(ApplicationCommands.Copy,Copy_Executed));
 
 			//Footer
 			sbFooter = new System.Windows.Controls.Primitives.StatusBar();

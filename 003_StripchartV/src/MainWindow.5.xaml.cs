@@ -40,6 +40,8 @@ namespace StripchartV
             XYChartControl.chartControl.EndUpdate();
             if (clsSetup.Setup.UnitBrush != null)
                 sbFooter.Background = clsSetup.Setup.UnitBrush;
+            else
+                sbFooter.ClearValue(BackgroundProperty);
 
             ShowPenColumns();
 
@@ -122,12 +124,12 @@ namespace StripchartV
                     foreach (XElement x in doc.Element("Plots").Elements("Plot"))
                     {
                         var plot = new PlotTabItem { PlotFormat = (enumPlotFormat)Enum.Parse(typeof(enumPlotFormat), (string)x.Attribute("Format")) };
-                        // Each plot pen names its pen by tag; MakePlot keeps these setups for the
-                        // pens that are active.
+                        // Each plot pen names its pen by its place in Pens (tags need not be
+                        // unique); MakePlot keeps these setups for the pens that are active.
                         foreach (XElement p in x.Elements("PlotPen"))
                         {
-                            StripPen pen = clsSetup.Setup.Pens.FirstOrDefault(t => t.Active && t.Tag == (string)p.Attribute("Tag"));
-                            if (pen == null)
+                            StripPen pen = clsSetup.Setup.Pens.ElementAtOrDefault((int)p.Attribute("Pen"));
+                            if (pen == null || !pen.Active)
                                 continue;
                             var ppen = new PlotPenSetup(pen, plot);
                             FromXml(ppen, p);
@@ -153,14 +155,19 @@ namespace StripchartV
         }
 
         /// <summary>
-        /// After samples are loaded (Open, Import): XMax is the latest sample and the buffer holds
-        /// the longest pen.
+        /// After samples are loaded (Open, Import): XMax is the latest sample, the buffer holds
+        /// the longest pen and the X span, which the pattern plot also cuts by, holds every
+        /// sample (the Span ending at XMax when they are all at one time).
         /// </summary>
         private void FitLoadedData()
         {
             var points = clsSetup.Setup.Pens.SelectMany(t => t.PointLineSeries.Points).ToList();
             StripPen.XMax = points.Count > 0 ? points.Max(t => t.X) : 0.0;
             Buffer = clsSetup.Setup.Pens.Select(t => t.PointLineSeries.PointCount).DefaultIfEmpty().Max();
+            XSpan span = ChartControl.chartControl.XSpan;
+            span.Max = StripPen.XMax;
+            double min = points.Count > 0 ? points.Min(t => t.X) : span.Max;
+            span.Min = min < span.Max ? min : span.Max - span.Span;
         }
 
         private static double ParseNumber(string s)
@@ -214,7 +221,7 @@ namespace StripchartV
                         new XElement("Data", string.Join(";", pen.PointLineSeries.Points.Where(t => t.X >= startSec && t.X <= endSec)
                             .Select(t => t.X.ToString("R", CultureInfo.InvariantCulture) + "," + t.Y.ToString("R", CultureInfo.InvariantCulture))))))),
                     new XElement("Plots", clsSetup.Setup.Plots.Select(plot => new XElement("Plot", new XAttribute("Format", plot.PlotFormat),
-                        plot.PlotPens.Select(ppen => new XElement("PlotPen", new XAttribute("Tag", ((StripPen)ppen.Pen).Tag), ToXml(ppen, null, PenRuntime))))))));
+                        plot.PlotPens.Select(ppen => new XElement("PlotPen", new XAttribute("Pen", clsSetup.Setup.Pens.IndexOf((StripPen)ppen.Pen)), ToXml(ppen, null, PenRuntime))))))));
                 // The log folder may not exist yet.
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
                 doc.Save(path);
@@ -437,7 +444,7 @@ namespace StripchartV
                     StripPen pen = clsSetup.Setup.Pens.FirstOrDefault(p => p.Label == head[v]);
                     if (pen == null)
                     {
-                        pen = new StripPen { Label = head[v], Color = ColorTools.FavColorDB(clsSetup.Setup.Pens.Count) };
+                        pen = new StripPen { Label = head[v] };
                         clsSetup.Setup.Pens.Add(pen);
                     }
                     pen.PointLineSeries.Points = rows.Skip(1).Where(r => r.Length > v && r[v] != "")
@@ -448,7 +455,6 @@ namespace StripchartV
                     clsSetup.Setup.StartTime = LightPlot.XSpan.StartTime = first.Value;
                 FitLoadedData();
                 clsSetup.Setup.isAutoScaleReqd = true;
-                ChartControl.chartControl.XSpan.AutoScale();
             }
             catch (Exception ex)
             {

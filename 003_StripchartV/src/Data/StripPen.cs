@@ -20,6 +20,15 @@ namespace StripchartV.Data
         /// </summary>
         public enum enumTrigger { None, Above, Below }
 
+        /// <summary>
+        /// A new pen takes the favourite colour of the place it gets at the end of Pens, so it
+        /// shows on the plot; Open and Paste then set the saved colour.
+        /// </summary>
+        public StripPen()
+        {
+            Color = WPFTools.Tools.ColorTools.FavColorDB(clsSetup.Setup.Pens.Count);
+        }
+
         private bool _Active;
         public bool Active
         {
@@ -78,7 +87,7 @@ namespace StripchartV.Data
             set { if (_DataFormat != value) { _DataFormat = value; NotifyPropertyChanged("DataFormat"); } }
         }
 
-        private S7.Net.CpuType _CpuType = S7.Net.CpuType.S71200;
+        private S7.Net.CpuType _CpuType = S7.Net.CpuType.S71500;
         public S7.Net.CpuType CpuType
         {
             get { return _CpuType; }

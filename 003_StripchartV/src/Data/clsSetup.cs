@@ -192,6 +192,7 @@ namespace StripchartV.Data
             PostTrigger = 60;
             Note = "";
             UnitText = "";
+            UnitBrush = null;
             StartTime = DateTime.Now;
             TriggerTime = DateTime.Now;
             isDirty = true;
