@@ -28,6 +28,11 @@ namespace Tests
             }
             pen.SetValues(2);
             Assert.Equal(new double[] { 2, 3 }, pen.PointLineSeries.Points.Select(t => t.Y));
+            // Several reads between two calls all become points.
+            pen.Value = 4;
+            pen.Value = 5;
+            pen.SetValues(10);
+            Assert.Equal(new double[] { 2, 3, 4, 5 }, pen.PointLineSeries.Points.Select(t => t.Y));
             Assert.InRange(PlotPen.XMax, 10, 20);
             Assert.Equal(PlotPen.XMax, pen.PointLineSeries.Points.Last().X);
         }

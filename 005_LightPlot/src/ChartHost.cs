@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Media;
 using Arction.Wpf.Charting;
 using WPFTools.Tools;
@@ -11,8 +12,9 @@ namespace LightPlot
 {
     /// <summary>
     /// What the linear and XY charts share: the chart in the middle, the sample buttons on top
-    /// (ShowSample), the pen legend on the right (ShowGroup, with each pen's newest value when
-    /// ShowValue), the pen setups shown and the update bracket. Colours follow ColorSet.
+    /// (ShowSample), the pen group on the right (ShowGroup: per pen, show or hide it, its Y range
+    /// and an auto-scale, with its newest value when ShowValue), the pen setups shown and the
+    /// update bracket. Colours follow ColorSet.
     /// </summary>
     public abstract class ChartHost : UserControl
     {
@@ -23,6 +25,8 @@ namespace LightPlot
 
         protected readonly StackPanel pnlSample = new StackPanel { Orientation = Orientation.Horizontal };
         private readonly StackPanel pnlLegend = new StackPanel { Margin = new Thickness(4) };
+        /// <summary>The pen group's labels, each with its pen in Tag.</summary>
+        private readonly List<TextBlock> labels = new List<TextBlock>();
         /// <summary>The setups on the chart now.</summary>
         protected readonly List<PlotPenSetup> shown = new List<PlotPenSetup>();
         private bool isUpdating;
@@ -88,7 +92,7 @@ namespace LightPlot
                     shown.Add(p);
                 }
                 ShowPens();
-                UpdateLegend();
+                BuildGroup();
             }
         }
         /// <summary>Puts the shown setups' series and axes on the chart.</summary>
@@ -102,7 +106,7 @@ namespace LightPlot
                 Chart.ViewXY.PointLineSeries.Remove(s);
             Chart.ViewXY.YAxes.Remove(pen.Pen.AxisY);
             Chart.ViewXY.YAxes.Remove(pen.Pen.ZoomAxisY);
-            UpdateLegend();
+            BuildGroup();
         }
 
         /// <summary>
@@ -130,15 +134,45 @@ namespace LightPlot
             Pens = null;
         }
 
-        private void UpdateLegend()
+        /// <summary>
+        /// A row per shown pen, hidden ones too: YMin and YMax fields, "Auto" (the pattern plot
+        /// fits its zoom samples) and a check box for Visible labelled in the pen's colour. Built
+        /// only when the pens change, so a field being typed in keeps its focus.
+        /// </summary>
+        private void BuildGroup()
         {
             pnlLegend.Children.Clear();
-            foreach (var p in shown.Where(t => t.Visible))
-                pnlLegend.Children.Add(new TextBlock
+            labels.Clear();
+            foreach (var p in shown)
+            {
+                var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 1, 0, 1) };
+                foreach (var name in new[] { "YMin", "YMax" })
                 {
-                    Text = ShowValue ? p.Pen.Label + "  " + p.Pen.Value.ToString("G6") : p.Pen.Label,
-                    Foreground = new SolidColorBrush(p.Pen.Color)
-                });
+                    var tb = new TextBox { Width = 50, Margin = new Thickness(0, 0, 2, 0), ToolTip = name };
+                    tb.SetBinding(TextBox.TextProperty, new Binding(name) { Source = p, StringFormat = "G6" });
+                    row.Children.Add(tb);
+                }
+                var auto = new Button { Content = "Auto", Padding = new Thickness(4, 0, 4, 0) };
+                auto.Click += (s, e) => p.AutoScale(this is PatternPlot);
+                row.Children.Add(auto);
+                var label = new TextBlock { Tag = p.Pen };
+                var check = new CheckBox { Content = label, Margin = new Thickness(4, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+                check.SetBinding(CheckBox.IsCheckedProperty, new Binding("Visible") { Source = p });
+                row.Children.Add(check);
+                labels.Add(label);
+                pnlLegend.Children.Add(row);
+            }
+            UpdateLegend();
+        }
+        /// <summary>Puts each pen's label, colour and (ShowValue) newest value in its row.</summary>
+        private void UpdateLegend()
+        {
+            foreach (var t in labels)
+            {
+                var pen = (PlotPen)t.Tag;
+                t.Text = ShowValue ? pen.Label + "  " + pen.Value.ToString("G6") : pen.Label;
+                t.Foreground = new SolidColorBrush(pen.Color);
+            }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Media;
@@ -65,13 +66,12 @@ namespace LightPlot
         }
 
         private readonly object sync = new object();
-        private double newValue;
-        private DateTime newTime;
-        private bool isNewValue;
+        /// <summary>Reads not yet plotted, with the time each was set.</summary>
+        private readonly List<KeyValuePair<DateTime, double>> reads = new List<KeyValuePair<DateTime, double>>();
         private double _Value;
         /// <summary>
-        /// The pen's newest read. Readers set it from any thread; the next SetValues plots it at
-        /// the time it was set.
+        /// The pen's newest read. Readers set it from any thread; each read is queued and the next
+        /// SetValues plots it at the time it was set.
         /// </summary>
         public double Value
         {
@@ -80,39 +80,38 @@ namespace LightPlot
             {
                 lock (sync)
                 {
-                    _Value = newValue = value;
-                    newTime = DateTime.Now;
-                    isNewValue = true;
+                    _Value = value;
+                    reads.Add(new KeyValuePair<DateTime, double>(DateTime.Now, value));
                 }
             }
         }
 
         /// <summary>
-        /// Appends the newest read, if one came since the last call, at its seconds from
-        /// XSpan.StartTime and keeps at most buffer points (the oldest are dropped). XMax follows
+        /// Appends every read queued since the last call, each at its seconds from
+        /// XSpan.StartTime, and keeps at most buffer points (the oldest are dropped). XMax follows
         /// the newest x.
         /// </summary>
         public void SetValues(int buffer)
         {
-            SeriesPoint point;
+            SeriesPoint[] points;
             lock (sync)
             {
-                if (!isNewValue)
+                if (reads.Count == 0)
                     return;
-                isNewValue = false;
-                point = new SeriesPoint((newTime - XSpan.StartTime).TotalSeconds, newValue);
+                points = reads.Select(t => new SeriesPoint((t.Key - XSpan.StartTime).TotalSeconds, t.Value)).ToArray();
+                reads.Clear();
             }
-            PointLineSeries.AddPoints(new[] { point }, false);
+            PointLineSeries.AddPoints(points, false);
             if (PointLineSeries.PointCount > buffer)
                 PointLineSeries.Points = PointLineSeries.Points.Skip(PointLineSeries.PointCount - buffer).ToArray();
-            XMax = Math.Max(XMax, point.X);
+            XMax = Math.Max(XMax, points[points.Length - 1].X);
         }
 
-        /// <summary>Drops every sample, and a read not yet plotted.</summary>
+        /// <summary>Drops every sample, and the reads not yet plotted.</summary>
         public void ClearData()
         {
             lock (sync)
-                isNewValue = false;
+                reads.Clear();
             PointLineSeries.Clear();
             ZoomPointLineSeries.Clear();
         }

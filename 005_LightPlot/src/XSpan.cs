@@ -64,8 +64,8 @@ namespace LightPlot
         }
 
         /// <summary>
-        /// Fits the range to the data of the pens shown. With no data it is the Span ending at
-        /// PlotPen.XMax.
+        /// Fits the range to the data of the pens shown. With every sample at one time it is the
+        /// Span ending there, and with no data the Span ending at PlotPen.XMax.
         /// </summary>
         public void AutoScale()
         {
@@ -76,10 +76,9 @@ namespace LightPlot
                 Max = points.Max(t => t.X);
             }
             else
-            {
                 Max = PlotPen.XMax;
+            if (points.Count == 0 || Min == Max)
                 Min = Max - Span;
-            }
         }
         /// <summary>
         /// Scrolls the live window so it ends at xMax once the data passes the right edge; until

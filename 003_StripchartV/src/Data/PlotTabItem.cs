@@ -88,23 +88,21 @@ namespace StripchartV.Data
         }
 
         /// <summary>
-        /// Gives the chart(s) for PlotFormat this tab's pens and shows them as the tab's content.
-        /// MakePlot calls it, and so does a pen setup whose range changes while this tab is shown.
+        /// Shows the chart(s) for PlotFormat as the tab's content; MakePlot calls it once it has
+        /// given them this tab's pens. A pen setup changed while this tab is shown goes to its
+        /// pen's axes itself (PlotPenSetup.Apply).
         /// Pattern shows the linear chart (where the range is picked) above the pattern plot.
         /// </summary>
         public void Plot()
         {
             if (PlotFormat == enumPlotFormat.XY)
             {
-                XYChartControl.chartControl.Pens = PlotPens;
                 Show(XYChartControl.chartControl);
             }
             else
             {
-                ChartControl.chartControl.Pens = PlotPens;
                 if (PlotFormat == enumPlotFormat.Pattern)
                 {
-                    PatternPlot.patternPlot.Pens = PlotPens;
                     if (!(Content is Grid grid && grid.Children.Contains(PatternPlot.patternPlot) && grid.Children.Contains(ChartControl.chartControl)))
                     {
                         Detach(ChartControl.chartControl);

@@ -1,7 +1,6 @@
 // Stand-in for Arction LightningChart (Arction.Wpf.Charting): a plain replacement for the
 // renderer. It holds the chart's title, view, axes, series and cursors and draws only its
 // background (so it can be clicked).
-using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -14,7 +13,7 @@ namespace Arction.Wpf.Charting
     /// The chart control: a title and one XY view. It redraws when the last open BeginUpdate is
     /// ended.
     /// </summary>
-    public class LightningChart : Control, IDisposable
+    public class LightningChart : Control
     {
         public ChartTitle Title { get; } = new ChartTitle();
         public ViewXY ViewXY { get; } = new ViewXY();
@@ -34,13 +33,6 @@ namespace Arction.Wpf.Charting
         protected override void OnRender(DrawingContext drawingContext)
         {
             drawingContext.DrawRectangle(Background, null, new Rect(RenderSize));
-        }
-        /// <summary>Drops the view's series, axes and cursors.</summary>
-        public void Dispose()
-        {
-            ViewXY.PointLineSeries.Clear();
-            ViewXY.YAxes.Clear();
-            ViewXY.LineSeriesCursors.Clear();
         }
     }
 }
