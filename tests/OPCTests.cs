@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using OPC;
 using OPCAutomation;
 using Xunit;
@@ -66,20 +67,56 @@ namespace Tests
             Assert.Empty(opc.Items);
         }
 
+        /// <summary>
+        /// Keeps what is posted to it until the test runs it.
+        /// </summary>
+        private class PostedContext : SynchronizationContext
+        {
+            public readonly List<Action> Posted = new List<Action>();
+            public override void Post(SendOrPostCallback d, object state) { Posted.Add(() => d(state)); }
+        }
+
         [Fact]
-        public void ServerValueNotANumber_RaisesOPCErrorEvent()
+        public void ServerValueNotANumber_RaisesOPCErrorEventOnRunsContext()
         {
             string fault = null;
             OPCRead.OPCErrorHandler h = (tag, f, details) => fault = tag + ":" + f;
+            var ui = new PostedContext();
             opc.OPCErrorEvent += h;
             try
             {
+                SynchronizationContext.SetSynchronizationContext(ui);
                 opc.Run(new List<string> { "Line1.Speed" });
+                // The server's thread has no context.
+                SynchronizationContext.SetSynchronizationContext(null);
                 server.SetValue("Line1.Speed", "Off", 0);
+                Assert.Null(fault);
+                ui.Posted.Single()();
             }
-            finally { opc.OPCErrorEvent -= h; }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(null);
+                opc.OPCErrorEvent -= h;
+            }
             Assert.Equal("Line1.Speed:Data Error", fault);
             Assert.Equal(10, opc.Items["Line1.Speed"].Value);
+        }
+
+        [Fact]
+        public void DisconnectWhileRunning_RaisesDisconnected()
+        {
+            int raised = 0;
+            EventHandler h = (s, e) => raised++;
+            opc.Disconnected += h;
+            try
+            {
+                opc.Connect();
+                opc.Disconnect();
+                opc.Run(new List<string> { "Line1.Speed" });
+                opc.Disconnect();
+            }
+            finally { opc.Disconnected -= h; }
+            Assert.Equal(1, raised);
         }
 
         [Fact]

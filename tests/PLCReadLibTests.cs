@@ -228,6 +228,23 @@ namespace PLCReadLibTests
 		}
 
 		[Fact]
+		public void ReadWriteAsyncSetsOnlyTheBitAndAPendingWriteKeepsItsValue()
+		{
+			plc.AddTag("Bits", 0x20D3, 2);
+			plc.SetValue("Bits[1]", 0xF0);
+			Logix logix = NewLogix();
+			logix.Subscribe("Bits[33]", enumFormat.BoolArray);
+			ReadItem item = logix.Tags.Single();
+			item.Value = 1;
+
+			Assert.Equal(1, logix.ReadSync("Bits[33]", out _));
+			logix.ReadWriteAsync();
+
+			Assert.True(SpinWait.SpinUntil(() => !item.WriteNeeded, 5000));
+			Assert.Equal(0xF2, plc.GetValue("Bits[1]"));
+		}
+
+		[Fact]
 		public void WriteSyncOfBoolArrayElementChangesOnlyItsBit()
 		{
 			plc.AddTag("Bits", 0x20D3, 2);
@@ -302,20 +319,23 @@ namespace PLCReadLibTests
 		}
 
 		[Fact]
-		public void FailedReadStopsItemUntilReadReadyIsSetAgain()
+		public void LostConnectionRecoversAndBadAddressStopsItsItem()
 		{
+			memory.SetValue("DB1.DBW0", (ushort)1);
+			s7.Subscribe("DB1.DBW0", enumFormat.Int);
 			s7.Subscribe("DB9.DBW0", enumFormat.Int);
-			S7Item item = s7.Tags.Single();
-
+			S7Item bad = s7.Tags.Last();
 			s7.Start();
+			Assert.True(SpinWait.SpinUntil(() => data.ContainsKey("DB1.DBW0") && errors.Contains("DB9.DBW0|S7 Read"), 5000));
 
-			Assert.True(SpinWait.SpinUntil(() => errors.Contains("DB9.DBW0|S7 Read"), 5000));
-			Assert.False(item.ReadReady);
-			memory.SetValue("DB9.DBW0", (ushort)7);
-			item.ReadReady = true;
-			Assert.True(SpinWait.SpinUntil(() => data.ContainsKey("DB9.DBW0"), 5000));
-			s7.Unsubscribe(item);
-			Assert.Equal(7, data["DB9.DBW0"]);
+			memory.DropConnections();
+			Assert.True(SpinWait.SpinUntil(() => errors.Contains("DB1.DBW0|S7 Read"), 5000));
+			memory.SetValue("DB1.DBW0", (ushort)2);
+
+			Assert.True(SpinWait.SpinUntil(() => data["DB1.DBW0"] == 2, 5000));
+			s7.CheckItems(new List<string>(), new List<enumFormat>());
+			Assert.False(bad.ReadReady);
+			Assert.Single(errors, "DB9.DBW0|S7 Read");
 		}
 	}
 }

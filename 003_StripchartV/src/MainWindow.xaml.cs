@@ -425,6 +425,8 @@ namespace StripchartV
                 OPC.OPCBrowse.opcBrowse.ItemDoubleClick += OPCBrowse_ItemDoubleClick;
                 OPC.OPCRead.opcRead.OPCErrorEvent += OPCRead_OPCErrorEvent;
                 OPC.OPCRead.opcRead.AddItemError += OPCRead_OPCErrorEvent;
+                // StopReset's own disconnect comes after it sets Stopped, so it does not stop again.
+                OPC.OPCRead.opcRead.Disconnected += (s, e) => { if (Status != enumStatus.Stopped) OPCRead_Disconnected(s, e); };
                 OPC.OPCBrowse.opcBrowse.Init();
 
 

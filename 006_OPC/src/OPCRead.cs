@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Threading;
 using OPCAutomation;
 
 namespace OPC
@@ -25,8 +26,9 @@ namespace OPC
 
     /// <summary>
     /// The OPC DA client: one connection to the server named by OPCServer and one subscribed
-    /// group holding the tags being read. It has no WPF types: its events come on the server's
-    /// thread, and putting them on the UI thread is the caller's job.
+    /// group holding the tags being read. It has no WPF types: a data error is raised on the
+    /// context Run was called on (the UI's, in the program), and the other events on the caller's
+    /// thread.
     /// </summary>
     public class OPCRead : INotifyPropertyChanged
     {
@@ -46,11 +48,19 @@ namespace OPC
         /// The server refused an item; Tag is the tag as given to AddItems.
         /// </summary>
         public event OPCErrorHandler AddItemError;
+        /// <summary>
+        /// The connection ended while the group ran.
+        /// </summary>
+        public event EventHandler Disconnected;
         public event PropertyChangedEventHandler PropertyChanged;
 
         private readonly OPCServer server = new OPCServer();
         private OPCGroup group;
         private int nextHandle;
+        /// <summary>
+        /// The context Run was called on; data errors are raised there.
+        /// </summary>
+        private SynchronizationContext context;
         /// <summary>
         /// Subscribed tags and their group items, and the reverse by client handle. Both change
         /// under this lock, because data changes arrive on the server's thread.
@@ -122,7 +132,8 @@ namespace OPC
         }
 
         /// <summary>
-        /// Drops the subscription and the connection. Harmless when not connected.
+        /// Drops the subscription and the connection, and raises Disconnected when the group ran.
+        /// Harmless when not connected.
         /// </summary>
         public void Disconnect()
         {
@@ -132,9 +143,11 @@ namespace OPC
                 handles.Clear();
                 values.Clear();
             }
+            bool running = group != null;
             group = null;
             server.Disconnect();
             if (Connected) Connected = false;
+            if (running) Disconnected?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>
@@ -144,6 +157,7 @@ namespace OPC
         public bool Run(List<string> tags)
         {
             if (!Connect()) return false;
+            context = SynchronizationContext.Current;
             if (group == null)
             {
                 group = server.AddGroup();
@@ -237,8 +251,7 @@ namespace OPC
 
         /// <summary>
         /// Stores the value the server sent for a subscribed tag. A value that is not a number
-        /// raises OPCErrorEvent instead, outside the lock, so a handler that waits for the UI
-        /// thread cannot block the UI thread's calls.
+        /// raises OPCErrorEvent instead, outside the lock, on the context Run was called on.
         /// </summary>
         private void Store(string tag, object value, int quality)
         {
@@ -249,7 +262,8 @@ namespace OPC
             }
             catch (Exception ex) when (ex is FormatException || ex is InvalidCastException)
             {
-                OPCErrorEvent?.Invoke(tag, "Data Error", ex.Message);
+                if (context == null) OPCErrorEvent?.Invoke(tag, "Data Error", ex.Message);
+                else context.Post(_ => OPCErrorEvent?.Invoke(tag, "Data Error", ex.Message), null);
                 return;
             }
             lock (subscribed)

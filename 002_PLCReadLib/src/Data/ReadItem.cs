@@ -96,7 +96,7 @@ namespace PLCReadLib.Data
 		}
 
 		/// <summary>
-		/// Reads the tag now; Value holds the result when this returns.
+		/// Reads the tag now; Value holds the result when this returns, unless a write is pending.
 		/// </summary>
 		public void ReadSync()
 		{
@@ -113,7 +113,7 @@ namespace PLCReadLib.Data
 				BoolTag.Value = (sbyte)value;
 			} else if (Format == enumFormat.BoolArray) {
 				DintTag.Read();
-				DintTag.Value = value != 0 ? DintTag.Value | (1 << bit) : DintTag.Value & ~(1 << bit);
+				DintTag.Value = WordWith(value);
 			} else if (Format == enumFormat.Int) {
 				IntTag.Value = (short)value;
 			} else if (Format == enumFormat.Dint) {
@@ -123,6 +123,14 @@ namespace PLCReadLib.Data
 			}
 			tag.Write();
 			_Value = value;
+		}
+
+		/// <summary>
+		/// The DINT word last read or written, with this boolean array element's bit set to value.
+		/// </summary>
+		public int WordWith(double value)
+		{
+			return value != 0 ? DintTag.Value | (1 << bit) : DintTag.Value & ~(1 << bit);
 		}
 
 		private Tag<M, T> Open<M, T>(string name, string ip, string path, PlcType plcType) where M : IPlcMapper<T>, new()
@@ -142,11 +150,12 @@ namespace PLCReadLib.Data
 
 		/// <summary>
 		/// A failed read sets ReadReady back too, so the item is tried again on the next cycle, but
-		/// raises no ReadEvent.
+		/// raises no ReadEvent. A read that completes while a write is pending keeps Value, the value
+		/// to be written.
 		/// </summary>
 		private void Tag_ReadCompleted(object sender, TagEventArgs e)
 		{
-			if (e.Status == Status.Ok) {
+			if (e.Status == Status.Ok && !WriteNeeded) {
 				if (Format == enumFormat.Bool) {
 					_Value = BoolTag.Value != 0 ? 1 : 0;
 				} else if (Format == enumFormat.BoolArray) {

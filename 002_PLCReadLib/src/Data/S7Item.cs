@@ -2,7 +2,8 @@ namespace PLCReadLib.Data
 {
 	/// <summary>
 	/// One subscribed address of an S7Driver. The driver reads it while ReadReady is set; a failed
-	/// read clears the flag, and setting it again (for example after a format change) resumes it.
+	/// read clears the flag unless the connection was lost, and setting it again (for example
+	/// after a format change) resumes it.
 	/// </summary>
 	public class S7Item
 	{

@@ -394,7 +394,8 @@ namespace PLCReadLib.Drivers
 							item.BoolTag.Value = (sbyte)item.Value;
 							tasks.Add(item.BoolTag.WriteAsync());
 						} else if (item.Format == enumFormat.BoolArray) {
-							item.DintTag.Value = (int)item.Value;
+							// The element's bit is set in the word last read; the other bits stay.
+							item.DintTag.Value = item.WordWith(item.Value);
 							tasks.Add(item.DintTag.WriteAsync());
 						} else if (item.Format == enumFormat.Int) {
 							item.IntTag.Value = (short)item.Value;

@@ -154,6 +154,13 @@ namespace PLCReadLib.Drivers
 						DataReceived?.Invoke(this, item);
 					} catch (Exception ex) {
 						PollError(item.Tag, "S7 Read", ex.Message);
+						// A read lost with the connection closes it and leaves the item ready, so the
+						// next poll connects again and reads it.
+						if (!p.IsConnected) {
+							item.ReadReady = true;
+							p.Close();
+							break;
+						}
 					}
 				}
 				Thread.Sleep(PollTime);

@@ -1,6 +1,6 @@
 // Stand-in for the S7.Net PLC library (a PLC is a device): a connection object over an in-memory
 // area per PLC address. Only the members PLCReadLib calls, written from its callers. A test puts a
-// PLC at an address and fills its area through PlcMemory.
+// PLC at an address, fills its area and drops its connections through PlcMemory.
 using System;
 using System.Collections.Generic;
 
@@ -21,6 +21,7 @@ namespace S7.Net
 	{
 		private static readonly Dictionary<string, PlcMemory> plcs = new Dictionary<string, PlcMemory>();
 		private readonly Dictionary<string, object> area = new Dictionary<string, object>();
+		private int connections;
 
 		/// <summary>
 		/// The PLC at ip, which is created (and so answers a connect) on the first call.
@@ -43,6 +44,16 @@ namespace S7.Net
 			}
 		}
 
+		/// <summary>
+		/// Ends every open connection to this PLC, as a network fault does; a new Open connects.
+		/// </summary>
+		public void DropConnections()
+		{
+			lock (area) { connections++; }
+		}
+
+		internal int Connections { get { lock (area) { return connections; } } }
+
 		public void SetValue(string address, object value)
 		{
 			lock (area) { area[address] = value; }
@@ -60,6 +71,7 @@ namespace S7.Net
 	public class Plc
 	{
 		private PlcMemory memory;
+		private int connection;
 
 		public CpuType CPU { get; }
 		public string IP { get; }
@@ -79,6 +91,7 @@ namespace S7.Net
 		public void Open()
 		{
 			memory = PlcMemory.Find(IP) ?? throw new PlcException("No PLC answers at " + IP);
+			connection = memory.Connections;
 		}
 
 		public void Close() { memory = null; }
@@ -86,6 +99,10 @@ namespace S7.Net
 		public object Read(string address)
 		{
 			PlcMemory m = memory ?? throw new PlcException("Not connected");
+			if (m.Connections != connection) {
+				memory = null;
+				throw new PlcException("Connection lost");
+			}
 			return m.Read(address);
 		}
 	}
