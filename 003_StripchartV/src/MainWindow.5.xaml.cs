@@ -164,10 +164,7 @@ namespace StripchartV
             var points = clsSetup.Setup.Pens.SelectMany(t => t.PointLineSeries.Points).ToList();
             StripPen.XMax = points.Count > 0 ? points.Max(t => t.X) : 0.0;
             Buffer = clsSetup.Setup.Pens.Select(t => t.PointLineSeries.PointCount).DefaultIfEmpty().Max();
-            XSpan span = ChartControl.chartControl.XSpan;
-            span.Max = StripPen.XMax;
-            double min = points.Count > 0 ? points.Min(t => t.X) : span.Max;
-            span.Min = min < span.Max ? min : span.Max - span.Span;
+            ChartControl.chartControl.XSpan.AutoScale(clsSetup.Setup.Pens);
         }
 
         private static double ParseNumber(string s)

@@ -64,12 +64,12 @@ namespace LightPlot
         }
 
         /// <summary>
-        /// Fits the range to the data of the pens shown. With every sample at one time it is the
-        /// Span ending there, and with no data the Span ending at PlotPen.XMax.
+        /// Fits the range to the data of pens, or of the pens shown. With every sample at one time
+        /// it is the Span ending there, and with no data the Span ending at PlotPen.XMax.
         /// </summary>
-        public void AutoScale()
+        public void AutoScale(IEnumerable<PlotPen> pens = null)
         {
-            var points = (Pens ?? Enumerable.Empty<PlotPenSetup>()).SelectMany(t => t.Pen.PointLineSeries.Points).ToList();
+            var points = (pens ?? (Pens ?? Enumerable.Empty<PlotPenSetup>()).Select(t => t.Pen)).SelectMany(t => t.PointLineSeries.Points).ToList();
             if (points.Count > 0)
             {
                 Min = points.Min(t => t.X);
