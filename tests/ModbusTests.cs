@@ -1,7 +1,10 @@
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Modbus;
 using Xunit;
@@ -57,23 +60,23 @@ namespace Tests
         }
 
         [Theory, InlineData(true), InlineData(false)]
-        public void SetReadBatchs_SplitsPast256BytesCountingTheLastItemsFormat(bool tcp)
+        public void SetReadBatchs_SplitsPast125RegistersCountingTheLastItemsFormat(bool tcp)
         {
             var items = Items(tcp);
             var first = Item(enumModbusType.HoldingRegister, 1);
-            var fits = Item(enumModbusType.HoldingRegister, 127, enumModFormat.Float);
-            var over = Item(enumModbusType.HoldingRegister, 128, enumModFormat.Float);
+            var fits = Item(enumModbusType.HoldingRegister, 124, enumModFormat.Float);
+            var over = Item(enumModbusType.HoldingRegister, 125, enumModFormat.Float);
             items.Add(first);
             items.Add(fits);
-            // 2*127+4-2 = 256 bytes still fit.
+            // 2*124+4-2 = 250 bytes, 125 registers, still fit.
             Assert.Same(first.ReadBatch, fits.ReadBatch);
-            Assert.Equal(256, first.ReadBatch.ByteCount);
+            Assert.Equal(250, first.ReadBatch.ByteCount);
 
-            // 2*128+4-2 = 258 bytes do not.
+            // 2*125+4-2 = 252 bytes do not.
             items.Add(over);
             Assert.Same(first.ReadBatch, fits.ReadBatch);
             Assert.NotSame(fits.ReadBatch, over.ReadBatch);
-            Assert.Equal(128, over.ReadBatch.Start);
+            Assert.Equal(125, over.ReadBatch.Start);
             Assert.Equal(4, over.ReadBatch.ByteCount);
         }
 
@@ -151,12 +154,44 @@ namespace Tests
 
             tcp.Write(item, 0x1234);
 
-            // The write is not awaited by TCPModbus, so the test waits for the server instead.
             Assert.Same(server, await Task.WhenAny(server, Task.Delay(5000)));
-            // MBAP: transaction 1, protocol 0, length 6, unit 0; function 6, offset 9, value.
-            Assert.Equal(new byte[] { 0, 1, 0, 0, 0, 6, 0, 6, 0, 9, 0x12, 0x34 }, await server);
+            // MBAP: transaction 1, protocol 0, length 6, unit 1 (ServerAddress); function 6, offset 9, value.
+            Assert.Equal(new byte[] { 0, 1, 0, 0, 0, 6, 1, 6, 0, 9, 0x12, 0x34 }, await server);
             tcp.Disconnect();
             listener.Stop();
+        }
+
+        [Fact]
+        public void Write_AFailedWriteIsReportedAndDoesNotBlockTheNext()
+        {
+            var tcp = new TCPModbus();
+            var faults = new List<string>();
+            tcp.ModbusErrorEvent += (t, f, d) => faults.Add(f);
+            var item = Item(enumModbusType.HoldingRegister, 10);
+
+            // Not connected, so both writes fail.
+            tcp.Write(item, 1);
+            tcp.Write(item, 2);
+
+            Assert.Equal(new[] { "ModbusTCP Write Error", "ModbusTCP Write Error" }, faults);
+        }
+
+        [Fact]
+        public void RTURead_AFailedPollDoesNotStopTheNext()
+        {
+            var rtu = new RTUModbus();
+            rtu.Items.Add(Item(enumModbusType.HoldingRegister, 1));
+            var faults = new ConcurrentQueue<string>();
+            rtu.ModbusErrorEvent += (t, f, d) => faults.Enqueue(f);
+
+            // Not connected, so every poll fails; a poll in flight drops the call.
+            for (int n = 0; n < 100 && faults.Count < 2; n++)
+            {
+                rtu.Read();
+                Thread.Sleep(20);
+            }
+
+            Assert.Equal(new[] { "ModbusRTU Read Error", "ModbusRTU Read Error" }, faults.Take(2));
         }
 
         [Fact]

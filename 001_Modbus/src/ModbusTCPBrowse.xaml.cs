@@ -23,7 +23,7 @@ namespace Modbus
         private static readonly ModbusTCPBrowse instance = new ModbusTCPBrowse();
         public static ModbusTCPBrowse modbusBrowse { get { return instance; } }
         /// <summary>
-        /// This one Ping object is reused by every press of the Ping button.
+        /// This one Ping object is reused by every press of the Ping and Connect buttons.
         /// </summary>
         Ping ping = new Ping();
         public TCPModbus  tcpModbus { get; set; }
@@ -105,7 +105,7 @@ namespace Modbus
                 // connect is tried only after a successful ping. A failed ping shows no message.
                 if (!tcpModbus.Connected)
                 {
-                    Ping myPing = new Ping();
+                    Ping myPing = ping;
                     PingReply reply = myPing.Send(tcpModbus.ModbusIPAddress, 120);
                     if (reply.Status == IPStatus.Success)
                     {

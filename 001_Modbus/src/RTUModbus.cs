@@ -92,9 +92,13 @@ namespace Modbus
             }
         }
         private bool ReadReady = true;
+        // Set when the batches are to be rebuilt while a poll runs; Read rebuilds them before the
+        // next poll.
+        private bool BatchesChanged = false;
         public RTUModbus()
         {
-            // Any add or remove rebuilds the batches, so they always match Items.
+            // Any add or remove rebuilds the batches, at once or, while a poll runs, before the
+            // next one, so each poll reads batches that match Items.
             Items.CollectionChanged += Items_CollectionChanged;
             CommPorts = new ObservableCollection<string>(SerialPort.GetPortNames());
             // With no serial ports present, CommPort stays an empty string.
@@ -154,7 +158,10 @@ namespace Modbus
         {
             // Only one poll runs at a time, and calls made while a poll is in flight are dropped.
             if (!ReadReady) return;
+            if (BatchesChanged) SetReadBatchs();
             ReadReady = false;
+            // The poll works on a copy of Items taken here, on the thread that changes them.
+            var readItems = Items.ToList();
             // This holds the current step or item tag, so the error event names where the read
             // stopped.
             string fault = "";
@@ -163,7 +170,7 @@ namespace Modbus
             {
                 try
                 {
-                    var modbusItems = Items.Where(t => t.ModbusType == enumModbusType.DiscreteInput).OrderBy(t=>t.ServerAddress).OrderBy(t => t.Address);
+                    var modbusItems = readItems.Where(t => t.ModbusType == enumModbusType.DiscreteInput).OrderBy(t=>t.ServerAddress).OrderBy(t => t.Address);
                     // A group with no items of that type is skipped and sends no request.
                     if (modbusItems.Count() > 0)
                     {
@@ -184,7 +191,7 @@ namespace Modbus
                         }
                     }
 
-                    modbusItems = Items.Where(t => t.ModbusType == enumModbusType.Coil).OrderBy(t => t.ServerAddress).OrderBy(t => t.Address);
+                    modbusItems = readItems.Where(t => t.ModbusType == enumModbusType.Coil).OrderBy(t => t.ServerAddress).OrderBy(t => t.Address);
                     if (modbusItems.Count() > 0)
                     {
                         fault = "Read Coils";
@@ -201,7 +208,7 @@ namespace Modbus
 
                     }
 
-                    modbusItems = Items.Where(t => t.ModbusType == enumModbusType.InputRegister).OrderBy(t => t.ServerAddress).OrderBy(t => t.Address);
+                    modbusItems = readItems.Where(t => t.ModbusType == enumModbusType.InputRegister).OrderBy(t => t.ServerAddress).OrderBy(t => t.Address);
                     if (modbusItems.Count() > 0)
                     {
                         fault = "Read InputRegisters";
@@ -219,7 +226,7 @@ namespace Modbus
                         }
                     }
 
-                    modbusItems = Items.Where(t => t.ModbusType == enumModbusType.HoldingRegister).OrderBy(t => t.ServerAddress).OrderBy(t => t.Address);
+                    modbusItems = readItems.Where(t => t.ModbusType == enumModbusType.HoldingRegister).OrderBy(t => t.ServerAddress).OrderBy(t => t.Address);
                     if (modbusItems.Count() > 0)
                     {
                         fault = "Read HoldingRegisters";
@@ -234,13 +241,15 @@ namespace Modbus
                             item.SetData();
                         }
                     }
-                    // The gate reopens only after a full pass. After an exception, ReadReady stays
-                    // false until Connect sets it again.
-                    ReadReady = true;
                 }
                 catch (Exception err)
                 {
                     ModbusErrorEvent?.Invoke(fault, "ModbusRTU Read Error",err.Message);
+                }
+                finally
+                {
+                    // The gate reopens after every pass, so a failed one does not stop the next.
+                    ReadReady = true;
                 }
             });
         }
@@ -252,6 +261,9 @@ namespace Modbus
         {
             // This is replaced for each item by the list that matches its type.
             List<ReadBatch> ReadBatches=new List<ReadBatch>();
+            // A running poll still reads the current batches, so they are rebuilt before the next.
+            BatchesChanged = !ReadReady;
+            if (BatchesChanged) return;
             ReadBatchDI.Clear();
             ReadBatchC.Clear();
             ReadBatchIR.Clear();
@@ -266,11 +278,12 @@ namespace Modbus
                 else if (item.ModbusType == enumModbusType.InputRegister) ReadBatches = ReadBatchIR;
                 else if (item.ModbusType== enumModbusType.HoldingRegister) ReadBatches = ReadBatchHR;
                 // A new batch starts for the first item of a group, on a change of server address,
-                // or when adding this item would make the read exceed 256 bytes. For example,
-                // Start 10, Address 20 and ByteCount 4 give 2*(20-10+1)+4-2 = 24 bytes.
+                // or when adding this item would make the read exceed 250 bytes, the 125 registers
+                // one request may ask for. For example, Start 10, Address 20 and ByteCount 4 give
+                // 2*(20-10+1)+4-2 = 24 bytes.
                 if (ReadBatches.Count == 0 || 
                     item.ServerAddress != ReadBatches.Last().ServerAddress ||
-                    2 * (item.Address - ReadBatches.Last().Start + 1) + item.ByteCount - 2 > 256)
+                    2 * (item.Address - ReadBatches.Last().Start + 1) + item.ByteCount - 2 > 250)
                 {
                     ReadBatch newRB = new ReadBatch();
                     ReadBatches.Add(newRB);
@@ -283,9 +296,10 @@ namespace Modbus
                     ReadBatches.Last().End = item.Address;
                 }
                 // The batch covers two bytes per register from Start to End, plus whatever the
-                // last item needs beyond its first register. For example, Start 5, End 7 and a
-                // last item of 4 bytes give 2*3+4-2 = 8 bytes.
-                ReadBatches.Last().ByteCount = 2 * (ReadBatches.Last().End - ReadBatches.Last().Start + 1) + item.ByteCount - 2;
+                // last item needs beyond its first register, unless an earlier item reaches
+                // further. For example, Start 5, End 7 and a last item of 4 bytes give 2*3+4-2 = 8
+                // bytes.
+                ReadBatches.Last().ByteCount = Math.Max(ReadBatches.Last().ByteCount, 2 * (ReadBatches.Last().End - ReadBatches.Last().Start + 1) + item.ByteCount - 2);
                 // The item keeps a reference to its batch so it can find its own bytes after a
                 // read.
                 item.ReadBatch = ReadBatches.Last();

@@ -66,6 +66,9 @@ namespace Modbus
 
         public bool ReadReady = true;
         public bool WriteReady = true;
+        // Set when the batches are to be rebuilt while a read pass runs; Read rebuilds them before
+        // the next pass.
+        private bool BatchesChanged = false;
 
         public ObservableCollection<ModbusItem> Items = new ObservableCollection<ModbusItem>() ;
 
@@ -83,8 +86,9 @@ namespace Modbus
             // Goes through the setter, so a null, empty or invalid stored value leaves the default
             // address in place.
             ModbusIPAddress = WPFTools.Tools.RegistryTools.GetFavIP("TCPModbus");
-            // Only adds, removes, replacements and resets rebuild the batches. Changing an item's
-            // address or type in place does not.
+            // Only adds, removes, replacements and resets rebuild the batches, at once or, while a
+            // read pass runs, before the next one. Changing an item's address or type in place does
+            // not.
             Items.CollectionChanged += Items_CollectionChanged;
         }
 
@@ -101,7 +105,7 @@ namespace Modbus
                 IPAddress Server = IPAddress.Parse(ModbusIPAddress);
                 tcpClient.Connect(new IPEndPoint(Server, Port));
                 Connected = true;
-                // Re-arms reads after a failed background pass left ReadReady false.
+                // Opens the read gate for the new connection.
                 ReadReady = true;
                 return true;
             }
@@ -123,6 +127,7 @@ namespace Modbus
             // Holds the tag of the last item passed to SetData so an error can name it. If a block
             // read throws, it still holds an earlier item's tag or stays empty.
             string tag = "";
+            if (BatchesChanged) SetReadBatchs();
             try
             {
 
@@ -227,13 +232,16 @@ namespace Modbus
             if (!ReadReady)
                 return false;
 
+            if (BatchesChanged) SetReadBatchs();
             ReadReady = false;
+            // The pass works on a copy of Items taken here, on the thread that changes them.
+            var readItems = Items.ToList();
             string tag = "";
             Task.Run(() =>
             {
                 try
                 {
-                    var items = Items
+                    var items = readItems
                     .Where(t => t.ModbusType == enumModbusType.DiscreteInput)
                     .OrderBy(t => t.ServerAddress)
                     .OrderBy(t => t.Address);
@@ -251,7 +259,7 @@ namespace Modbus
                         }
 
                     }
-                    items = Items
+                    items = readItems
                     .Where(t => t.ModbusType == enumModbusType.Coil)
                     .OrderBy(t => t.ServerAddress)
                     .OrderBy(t => t.Address);
@@ -269,7 +277,7 @@ namespace Modbus
                         }
 
                     }
-                    items = Items
+                    items = readItems
                     .Where(t => t.ModbusType == enumModbusType.InputRegister)
                     .OrderBy(t => t.ServerAddress)
                     .OrderBy(t => t.Address);
@@ -287,7 +295,7 @@ namespace Modbus
                         }
 
                     }
-                    items = Items
+                    items = readItems
                     .Where(t => t.ModbusType == enumModbusType.HoldingRegister)
                     .OrderBy(t => t.ServerAddress)
                     .OrderBy(t => t.Address);
@@ -305,9 +313,6 @@ namespace Modbus
                         }
 
                     }
-                    // Set only when the pass succeeds. After an error, Read keeps returning false
-                    // until Connect sets ReadReady again.
-                    ReadReady = true;
                 }
                 catch (Exception e)
                 {
@@ -319,10 +324,14 @@ namespace Modbus
                     });
 
                 }
+                finally
+                {
+                    // Set after every pass, so a failed one does not stop the next.
+                    ReadReady = true;
+                }
             });
-            // The task is not awaited, so this reports the flag at the moment of return, not the
-            // outcome of the pass.
-            return ReadReady;
+            // The task is not awaited, so true means the pass was started, not that it succeeded.
+            return true;
             
         }
 
@@ -339,36 +348,39 @@ namespace Modbus
                 {
                     
                     // Uses the ServerAddress property, not the item's. Any value above 0 switches
-                    // the coil on.
-                    tcpClient.WriteSingleCoilAsync(ServerAddress, item.Address-1, value > 0);
+                    // the coil on. Each write is waited for, so its failure is reported below and
+                    // the writes do not overlap.
+                    tcpClient.WriteSingleCoilAsync(ServerAddress, item.Address-1, value > 0).GetAwaiter().GetResult();
                 }
 
                 if (item.ModbusType == enumModbusType.HoldingRegister)
                 {
-                    // Register writes go to the unit identifier held here, not to ServerAddress or
-                    // the item's server.
-                    byte us = 0;
+                    // Register writes go to the same unit as coil writes, the ServerAddress property.
+                    byte us = (byte)ServerAddress;
                     var data = item.GetData(value);
                     // Two bytes fit one register. Otherwise the first four bytes go to two
                     // consecutive registers; for example, Address 10 writes offsets 9 and 10.
                     if (data.Length == 2)
                     {
-                        tcpClient.WriteSingleRegisterAsync(us, (ushort)(item.Address-1), data);
+                        tcpClient.WriteSingleRegisterAsync(us, (ushort)(item.Address-1), data).GetAwaiter().GetResult();
                     }
                     else
                     {
                         byte[] b1 = { data[0], data[1] };
-                        tcpClient.WriteSingleRegisterAsync(us, (ushort)(item.Address-1), b1);
+                        tcpClient.WriteSingleRegisterAsync(us, (ushort)(item.Address-1), b1).GetAwaiter().GetResult();
 
                         byte[] b2 = { data[2], data[3] };
-                        tcpClient.WriteSingleRegisterAsync(us, (ushort)(item.Address) , b2);
+                        tcpClient.WriteSingleRegisterAsync(us, (ushort)(item.Address) , b2).GetAwaiter().GetResult();
                     }
                 }
-                WriteReady = true;
             }
             catch (Exception e)
             {
                 ModbusErrorEvent?.Invoke(ModbusIPAddress + " - " + item.Tag, "ModbusTCP Write Error", e.Message);
+            }
+            finally
+            {
+                WriteReady = true;
             }
         }
 
@@ -377,6 +389,9 @@ namespace Modbus
             // Starts as a throwaway list; the branches below point t at the list for the item's
             // type.
             List<DataElements.ReadBatch> t = new List<DataElements.ReadBatch>();
+            // A running read pass still reads the current lists, so they are rebuilt before the next.
+            BatchesChanged = !ReadReady;
+            if (BatchesChanged) return;
             // All four lists are rebuilt from scratch on every call.
             ReadBatchDI.Clear();
             ReadBatchC.Clear();
@@ -409,12 +424,13 @@ namespace Modbus
                     t = ReadBatchHR;
                 }
                 // A new block starts when the list is empty, when the server changes, or when the
-                // block would exceed 256 bytes. The size counts 2 bytes per address from Start up
-                // to the item, then swaps the item's first 2 bytes for its full ByteCount. For
-                // example, Start 100, Address 110 and ByteCount 4 give 11*2+4-2 = 24.
+                // block would exceed 250 bytes, the 125 registers one request may ask for. The size
+                // counts 2 bytes per address from Start up to the item, then swaps the item's first
+                // 2 bytes for its full ByteCount. For example, Start 100, Address 110 and ByteCount 4
+                // give 11*2+4-2 = 24.
                 if (t.Count == 0 ||
                     item.ServerAddress != t.Last().ServerAddress ||
-                    (item.Address-t.Last().Start+1) * 2 + item.ByteCount - 2 > 256)
+                    (item.Address-t.Last().Start+1) * 2 + item.ByteCount - 2 > 250)
                 {
                     var b = new DataElements.ReadBatch();
                     t.Add(b);
@@ -428,8 +444,8 @@ namespace Modbus
                 }
 
                 // Recomputed after every item with the size of the item just added, so the block
-                // ends at that item's last byte.
-                t.Last().ByteCount = (t.Last().End - t.Last().Start + 1) * 2 + item.ByteCount - 2;
+                // ends at that item's last byte, unless an earlier item reaches further.
+                t.Last().ByteCount = Math.Max(t.Last().ByteCount, (t.Last().End - t.Last().Start + 1) * 2 + item.ByteCount - 2);
                 // Links the item to its block. The read loops fill every block of a type before
                 // calling SetData on its items.
                 item.ReadBatch = t.Last();
