@@ -107,7 +107,7 @@ namespace StripchartV
                             else if (item.DataType == enumDataType.S7)
                             {
                                 clsSetup.Setup.ReadS7Pens.Remove(item);
-                                var s7 = clsSetup.Setup.S7Items.FirstOrDefault(t => t.IPAddress == item.IPAddress);
+                                var s7 = clsSetup.Setup.S7Items.FirstOrDefault(t => t.IPAddress == item.IPAddress && t.CpuType == item.CpuType && t.Rack == item.Rack && t.Slot == item.Slot);
                                 if (s7 != null)
                                     s7.Unsubscribe(s7.Tags.FirstOrDefault(t => t.Tag == item.Tag));
 
@@ -368,7 +368,12 @@ namespace StripchartV
                     MakePlot();
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // The flag is cleared so that later tab selections build their plots again.
+                ConfiguringTab = false;
+                MessageBox.Show(ex.Message, "Plot Tab");
+            }
         }
         private void MakePlot()
         {

@@ -428,9 +428,9 @@ namespace StripchartV
                 {
                     t = selected;
                 }
-                else if (dgPenSetup.SelectedIndex < clsSetup.Setup.Pens.Count - 1 && !clsSetup.Setup.Pens[dgPenSetup.SelectedIndex + 1].Active)
+                else if (index < clsSetup.Setup.Pens.Count - 1 && !clsSetup.Setup.Pens[index + 1].Active)
                 {                    
-                    t = clsSetup.Setup.Pens[dgPenSetup.SelectedIndex + 1];
+                    t = clsSetup.Setup.Pens[index + 1];
                 }
                 else
                 {
@@ -459,7 +459,7 @@ namespace StripchartV
                 if (!found)
                 {
                     t = new StripPen();                    
-                    clsSetup.Setup.Pens.Insert(dgPenSetup.SelectedIndex + 1, t);
+                    clsSetup.Setup.Pens.Add(t);
                 }
             }
             
@@ -559,9 +559,9 @@ namespace StripchartV
                 {
                     t = selected;
                 }
-                else if (dgPenSetup.SelectedIndex < clsSetup.Setup.Pens.Count - 1 && !clsSetup.Setup.Pens[dgPenSetup.SelectedIndex + 1].Active)
+                else if (index < clsSetup.Setup.Pens.Count - 1 && !clsSetup.Setup.Pens[index + 1].Active)
                 {                    
-                    t = clsSetup.Setup.Pens[dgPenSetup.SelectedIndex + 1];
+                    t = clsSetup.Setup.Pens[index + 1];
                 }
                 else
                 {
@@ -590,7 +590,7 @@ namespace StripchartV
                 if (!found)
                 {
                     t = new StripPen();                    
-                    clsSetup.Setup.Pens.Insert(dgPenSetup.SelectedIndex + 1, t);
+                    clsSetup.Setup.Pens.Add(t);
                 }
             }
 

@@ -263,8 +263,9 @@ namespace StripchartV
 
 				var Plot = Setup.Plots.FirstOrDefault(t => t.isShown);
 
-				// BeginUpdate must pair with the EndUpdate calls below. Column and RunTime use
-				// ChartControl, XY uses XYChartControl, and the Pen format opens no update.
+				// BeginUpdate must pair with the EndUpdate calls below, or with the ones in the
+				// finally when the pass throws. Column (Pen is another name of it) and RunTime use
+				// ChartControl, XY uses XYChartControl.
 				if(Plot!=null && (Plot.PlotFormat== enumPlotFormat.Column || Plot.PlotFormat == enumPlotFormat.RunTime))
 				{
 					ChartControl.chartControl.BeginUpdate();
@@ -340,6 +341,13 @@ namespace StripchartV
 			catch(Exception ex)
 			{
 				MessageBox.Show(ex.Message,"Scan/Plot Error");
+			}
+			finally
+			{
+				// An update left open by a throw is ended, so the charts repaint on later passes.
+				// EndUpdate on a chart with no update open does nothing.
+				ChartControl.chartControl.EndUpdate();
+				XYChartControl.chartControl.EndUpdate();
 			}
 			PlotBusy = false;
 		}
@@ -418,9 +426,11 @@ namespace StripchartV
 				var End = (DateTime.Now - Setup.StartTime).TotalSeconds+10;
 				Save(false,(string)e.Argument,Start,End,false);
 			}
-			catch
+			catch(Exception ex)
             {
-
+				// A failed log save is shown as a failed save of the user's is; the message box is
+				// left to the UI thread.
+				Dispatcher.BeginInvoke((Action)(() => MessageBox.Show(ex.Message,"Save " + e.Argument)));
             }		
 		}
 		#endregion

@@ -133,7 +133,8 @@ namespace StripchartV
                             {
                                 clsSetup.Setup.ReadLogixPens.Remove(pen);
                                 // Logix connections are matched on both IP address and route path.
-                                // The other libplctag types below match on IP address only.
+                                // The other libplctag types below match on IP address only, S7 on
+                                // all its connection settings.
                                 var logix = clsSetup.Setup.LogixItems.FirstOrDefault(t => t.IPAddress == pen.IPAddress && t.RoutePath == pen.RoutePath);
                                 if (logix != null)
                                     logix.Unsubscribe(pen.Tag);
@@ -168,7 +169,7 @@ namespace StripchartV
                             else if (pen.DataType == enumDataType.S7)
                             {
                                 clsSetup.Setup.ReadS7Pens.Remove(pen);
-                                var S7 = clsSetup.Setup.S7Items.FirstOrDefault(t => t.IPAddress == pen.IPAddress);
+                                var S7 = clsSetup.Setup.S7Items.FirstOrDefault(t => t.IPAddress == pen.IPAddress && t.CpuType == pen.CpuType && t.Rack == pen.Rack && t.Slot == pen.Slot);
                                 if (S7 != null)
                                 {
                                     S7.Unsubscribe(S7.Tags.FirstOrDefault(t => t.Tag == pen.Tag));
@@ -351,7 +352,8 @@ namespace StripchartV
                     StripPen pen1 = (StripPen)sender;
                     if (pen1 == null) return;
                     // A pen that changes type while live is switched off and has to be enabled
-                    // again.
+                    // again. StripPen switches it off before the change, while it still has the
+                    // type it is read as, so that type's reader drops it; here it is already off.
                     if (clsSetup.Setup.isLive)
                         pen1.Active = false;
                     // The read state is reset whether or not the chart is live.
@@ -359,9 +361,7 @@ namespace StripchartV
                     if (pen1.DataType == enumDataType.Logix)
                     {
                         // A pen of the new type takes the IP address of the first connection of
-                        // that type. With no connection of that type yet, index 0 throws. The rest
-                        // of this branch, including the column updates below, is then skipped and
-                        // the error is reported with a null pen.
+                        // that type: the setup tab's one, which each list always starts with.
                         pen1.IPAddress = clsSetup.Setup.LogixItems[0].IPAddress;
                     }
                     if (pen1.DataType == enumDataType.Micro8xx)
@@ -386,7 +386,8 @@ namespace StripchartV
                 else if (clsSetup.Setup.isLive && e.PropertyName == "Tag")
                 {
                     // Retagging only touches pens that are live and active. The old tag is not
-                    // available here, so each reader gets the whole current tag list of its type.
+                    // available here, so each reader gets the whole current tag list of the pens
+                    // on it.
                     pen = sender as StripPen;
                     if (pen != null)
                     {
@@ -403,9 +404,10 @@ namespace StripchartV
                                 var logix = clsSetup.Setup.LogixItems.FirstOrDefault(t => t.IPAddress == pen.IPAddress && t.RoutePath == pen.RoutePath);
                                 if (logix != null)
                                 {
-                                    // The tag and format lists come from the same pen list in the
-                                    // same order, so they line up by index.
-                                    logix.CheckItems(clsSetup.Setup.ReadLogixPens.Select(t => t.Tag).ToList(), clsSetup.Setup.ReadLogixPens.Select(t => t.DataFormat).ToList());
+                                    // The tag and format lists come from the pens on this connection
+                                    // in the same order, so they line up by index.
+                                    var pens = clsSetup.Setup.ReadLogixPens.Where(t => t.IPAddress == pen.IPAddress && t.RoutePath == pen.RoutePath).ToList();
+                                    logix.CheckItems(pens.Select(t => t.Tag).ToList(), pens.Select(t => t.DataFormat).ToList());
                                     var tag = logix.Tags.FirstOrDefault(t => t.Tag == pen.Tag);
                                     if (tag != null)
                                     {
@@ -420,7 +422,8 @@ namespace StripchartV
                                 var micro8xx = clsSetup.Setup.Micro8xxItems.FirstOrDefault(t => t.IPAddress == pen.IPAddress);
                                 if (micro8xx != null)
                                 {
-                                    micro8xx.CheckItems(clsSetup.Setup.ReadMicro8xxPens.Select(t => t.Tag).ToList(), clsSetup.Setup.ReadMicro8xxPens.Select(t => t.DataFormat).ToList());
+                                    var pens = clsSetup.Setup.ReadMicro8xxPens.Where(t => t.IPAddress == pen.IPAddress).ToList();
+                                    micro8xx.CheckItems(pens.Select(t => t.Tag).ToList(), pens.Select(t => t.DataFormat).ToList());
                                     var tag = micro8xx.Tags.FirstOrDefault(t => t.Tag == pen.Tag);
                                     if (tag != null)
                                     {
@@ -433,7 +436,8 @@ namespace StripchartV
                                 var slc500 = clsSetup.Setup.SLC500Items.FirstOrDefault(t => t.IPAddress == pen.IPAddress);
                                 if (slc500 != null)
                                 {
-                                    slc500.CheckItems(clsSetup.Setup.ReadSLC500Pens.Select(t => t.Tag).ToList(), clsSetup.Setup.ReadSLC500Pens.Select(t => t.DataFormat).ToList());
+                                    var pens = clsSetup.Setup.ReadSLC500Pens.Where(t => t.IPAddress == pen.IPAddress).ToList();
+                                    slc500.CheckItems(pens.Select(t => t.Tag).ToList(), pens.Select(t => t.DataFormat).ToList());
                                     var tag = slc500.Tags.FirstOrDefault(t => t.Tag == pen.Tag);
                                     if (tag != null)
                                     {
@@ -447,7 +451,8 @@ namespace StripchartV
                                 var plc5 = clsSetup.Setup.PLC5Items.FirstOrDefault(t => t.IPAddress == pen.IPAddress);
                                 if (plc5 != null)
                                 {
-                                    plc5.CheckItems(clsSetup.Setup.ReadPLC5Pens.Select(t => t.Tag).ToList(), clsSetup.Setup.ReadPLC5Pens.Select(t => t.DataFormat).ToList());
+                                    var pens = clsSetup.Setup.ReadPLC5Pens.Where(t => t.IPAddress == pen.IPAddress).ToList();
+                                    plc5.CheckItems(pens.Select(t => t.Tag).ToList(), pens.Select(t => t.DataFormat).ToList());
                                     var tag = plc5.Tags.FirstOrDefault(t => t.Tag == pen.Tag);
                                     if (tag != null)
                                     {
@@ -459,10 +464,11 @@ namespace StripchartV
                             {
                                 // No handler is attached here, because S7 data arrives through the
                                 // driver's DataReceived event.
-                                var S7 = clsSetup.Setup.S7Items.FirstOrDefault(t => t.IPAddress == pen.IPAddress);
+                                var S7 = clsSetup.Setup.S7Items.FirstOrDefault(t => t.IPAddress == pen.IPAddress && t.CpuType == pen.CpuType && t.Rack == pen.Rack && t.Slot == pen.Slot);
                                 if (S7 != null)
                                 {
-                                    S7.CheckItems(clsSetup.Setup.ReadS7Pens.Select(t => t.Tag).ToList(), clsSetup.Setup.ReadS7Pens.Select(t => t.DataFormat).ToList());
+                                    var pens = clsSetup.Setup.ReadS7Pens.Where(t => t.IPAddress == pen.IPAddress && t.CpuType == pen.CpuType && t.Rack == pen.Rack && t.Slot == pen.Slot).ToList();
+                                    S7.CheckItems(pens.Select(t => t.Tag).ToList(), pens.Select(t => t.DataFormat).ToList());
 
                                 }
                             }
@@ -495,7 +501,7 @@ namespace StripchartV
                         pen.ClearData();
                         pen.ReadState = PlotPen.enumReadState.Active;
                         //use this instead of Unsubscribe, Subscribe
-                        var S7 = clsSetup.Setup.S7Items.FirstOrDefault(t => t.IPAddress == pen.IPAddress && t.Slot == pen.Slot);
+                        var S7 = clsSetup.Setup.S7Items.FirstOrDefault(t => t.IPAddress == pen.IPAddress && t.CpuType == pen.CpuType && t.Rack == pen.Rack && t.Slot == pen.Slot);
                         if (S7 != null)
                         {
                             var item = S7.Tags.FirstOrDefault(t => t.Tag == pen.Tag);

@@ -42,10 +42,14 @@ namespace StripchartV.Data
         public DateTime ActiveTime = DateTime.MinValue;
 
         private enumDataType _DataType;
+        /// <summary>
+        /// A pen of the setup that changes type while sampling is switched off first, so that the
+        /// reader of the type it had drops it: the DataType notice comes with the new type only.
+        /// </summary>
         public enumDataType DataType
         {
             get { return _DataType; }
-            set { if (_DataType != value) { _DataType = value; NotifyPropertyChanged("DataType"); } }
+            set { if (_DataType != value) { if (clsSetup.Setup.isLive && clsSetup.Setup.Pens.Contains(this)) Active = false; _DataType = value; NotifyPropertyChanged("DataType"); } }
         }
 
         private string _Tag = "";

@@ -666,7 +666,7 @@ namespace StripchartV.Data
         {
             foreach (var pen in ReadS7Pens.ToArray())
             {
-                if (pen.Tag == item.Tag && pen.IPAddress == sender.IPAddress && pen.Slot == sender.Slot)
+                if (pen.Tag == item.Tag && pen.IPAddress == sender.IPAddress && pen.CpuType == sender.CpuType && pen.Rack == sender.Rack && pen.Slot == sender.Slot)
                     pen.NewValue(item.Value);
             }
         }
