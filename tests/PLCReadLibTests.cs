@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 
 using libplctag;
@@ -46,6 +47,16 @@ namespace PLCReadLibTests
 		private static TVItem Child(TVItem item, string label)
 		{
 			return item.Items.Single(t => t.Label == label);
+		}
+
+		/// <summary>
+		/// A tag whose connection is gone: every call throws, even closing it.
+		/// </summary>
+		private class LostTag : ITag
+		{
+			public void Read() { throw new LibPlcTagException(Status.ErrorNotFound, "Lost"); }
+			public void Write() { Read(); }
+			public void Dispose() { Read(); }
 		}
 
 		[Fact]
@@ -109,6 +120,29 @@ namespace PLCReadLibTests
 		}
 
 		[Fact]
+		public void BrowseArraysOfStructuresGiveStructureElementsWithIndexedMembers()
+		{
+			plc.AddTag("Motors", 0xA123, 2);
+			plc.AddUdt(0x123, "MotorType",
+				new UdtFieldInfo { Name = "Speed", Type = 0xCA },
+				new UdtFieldInfo { Name = "Drives", Type = 0x8124, Metadata = 2 });
+			plc.AddUdt(0x124, "DriveType", new UdtFieldInfo { Name = "Amps", Type = 0xCA });
+			Logix logix = NewLogix();
+			logix.Browse(logix.TopItem);
+			TVItem motors = Child(logix.TopItem, "Motors");
+
+			logix.Browse(motors);
+
+			Assert.Equal(new[] { "Motors[0]", "Motors[1]" }, motors.Items.Select(t => t.PLCTag));
+			TVItem motor = motors.Items[1];
+			Assert.False(motor.isItem);
+			Assert.Equal(new[] { "Motors[1].Speed", "Motors[1].Drives" }, motor.Items.Select(t => t.PLCTag));
+			TVItem drive = Child(motor, "Drives").Items[1];
+			Assert.False(drive.isItem);
+			Assert.Equal("Motors[1].Drives[1].Amps", drive.Items.Single().PLCTag);
+		}
+
+		[Fact]
 		public void BrowseArrayGivesElementsAndBoolArrayGives32PerWord()
 		{
 			plc.AddTag("Arr", 0x20C4, 3);
@@ -166,6 +200,21 @@ namespace PLCReadLibTests
 		}
 
 		[Fact]
+		public void UnsubscribeRemovesAndReportsAnItemWhoseUnSubscribeThrows()
+		{
+			plc.AddTag("A", 0xC4);
+			Logix logix = NewLogix();
+			logix.Subscribe("A", enumFormat.Dint);
+			typeof(ReadItem).GetField("tag", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(logix.Tags[0], new LostTag());
+
+			// Unsubscribe() loops until Tags is empty, so the item has to leave it.
+			logix.Unsubscribe("A");
+
+			Assert.Empty(logix.Tags);
+			Assert.Equal("A|Logix Unsubscribe|ErrorNotFound: Lost", errors.Single());
+		}
+
+		[Fact]
 		public void ReadSyncReturnsTheControllersValue()
 		{
 			plc.AddTag("Level", 0xCA);
@@ -212,6 +261,29 @@ namespace PLCReadLibTests
 		}
 
 		[Fact]
+		public void ReadCyclesReportAFailedTagAndReadCompleteFollowsTheReads()
+		{
+			plc.AddTag("Good", 0xC4);
+			plc.AddTag("Bad", 0xC4);
+			Logix logix = NewLogix();
+			logix.Subscribe("Good", enumFormat.Dint);
+			logix.Subscribe("Bad", enumFormat.Dint);
+			plc.Clear();
+			plc.AddTag("Good", 0xC4);
+			var completed = new ConcurrentQueue<double>();
+			logix.PropertyChanged += (sender, e) => completed.Enqueue(logix.Tags[0].Value);
+
+			logix.ReadAsync();
+			Assert.True(SpinWait.SpinUntil(() => errors.Count == 1 && logix.Tags.All(t => t.ReadReady), 5000));
+			plc.SetValue("Good", 5);
+			logix.ReadWriteAsync();
+
+			Assert.True(SpinWait.SpinUntil(() => completed.Count > 0, 5000));
+			Assert.Equal(5, completed.Single());
+			Assert.Equal(new[] { "Bad|Logix Read|ErrorNotFound: Bad", "Bad|Logix Read|ErrorNotFound: Bad" }, errors);
+		}
+
+		[Fact]
 		public void ReadWriteAsyncWritesCastValueAndClearsWriteNeeded()
 		{
 			plc.AddTag("Count", 0xC3);
@@ -245,7 +317,7 @@ namespace PLCReadLibTests
 		}
 
 		[Fact]
-		public void WriteSyncOfBoolArrayElementChangesOnlyItsBit()
+		public void WriteSyncOfBoolArrayElementChangesOnlyItsBitAndOfMissingTagFails()
 		{
 			plc.AddTag("Bits", 0x20D3, 2);
 			plc.SetValue("Bits[1]", 1);
@@ -255,6 +327,9 @@ namespace PLCReadLibTests
 
 			Assert.True(SpinWait.SpinUntil(() => plc.GetValue("Bits[1]") == 33, 5000));
 			Assert.Equal("", err);
+			logix.WriteSync("Nothing", 1, enumFormat.Dint, out err);
+			Assert.Equal("ErrorNotFound: Nothing", err);
+			Assert.Equal("Nothing|Logix Write|ErrorNotFound: Nothing", errors.Single());
 		}
 
 		[Fact]

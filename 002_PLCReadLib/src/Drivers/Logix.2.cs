@@ -138,7 +138,7 @@ namespace PLCReadLib.Drivers
 
 							Item.Items.Add(ti);
 						}
-					} else if (TagIsUdt(itemInfo)) {
+					} else if (TagIsUdt(itemInfo) && itemInfo.Dimensions[0] == 0) {
 						MapUDT(Item);
 					} else if (itemInfo.Dimensions[0] > 0) {
 						uint ct = itemInfo.Dimensions[0];
@@ -164,6 +164,12 @@ namespace PLCReadLib.Drivers
 								ti.DataType = 0x00c4;
 							} else if (Item.DataType == 0x20CA) {
 								ti.DataType = 0x00CA;
+							} else if (TagIsUdt(itemInfo)) {
+								// An element of a structure array is that structure (the array bits
+								// cleared), listed with its members.
+								ti.DataType = Item.DataType & 0x9FFF;
+								ti.isItem = false;
+								MapUDT(ti);
 							}
 
 							Item.Items.Add(ti);
@@ -178,8 +184,8 @@ namespace PLCReadLib.Drivers
 		}
 
 		/// <summary>
-		/// Adds the members of a structure, recursing into nested structures. Field Metadata is
-		/// used as the element count.
+		/// Adds the members of a structure, recursing into nested structures and into each element
+		/// of a structure array. Field Metadata is used as the element count.
 		/// </summary>
 		private void MapUDT(TVItem item)
 		{
@@ -217,11 +223,15 @@ namespace PLCReadLib.Drivers
 
 						ti2.DataType = t.Type;
 
+						// An element of a structure array is a structure, listed with its members.
+						if (t.Type > 1000) {
+							ti2.isItem = false;
+							MapUDT(ti2);
+						}
+
 						ti.Items.Add(ti2);
 					}
-				}
-
-				if (t.Type > 1000) {
+				} else if (t.Type > 1000) {
 					ti.isItem = false;
 					MapUDT(ti);
 				}
@@ -278,9 +288,10 @@ namespace PLCReadLib.Drivers
 					return;
 				}
 
-				Item.UnSubscribe();
-
+				// Removed first, so an item whose UnSubscribe throws still leaves Tags.
 				Tags.Remove(Item);
+
+				Item.UnSubscribe();
 			} catch (Exception ex) {
 				ErrorEvent?.Invoke(Item.Tag, "Logix Unsubscribe", ex.Message);
 			}
@@ -333,87 +344,114 @@ namespace PLCReadLib.Drivers
 		public void ReadAsync()
 		{
 			string tag = "";
+			// Taken on the caller's thread, the one that changes Tags (CheckItems), so the cycle
+			// does not enumerate a list that is being changed.
+			ReadItem[] items = Tags.ToArray();
 
-			try {
-				Task.Run(() => {
-					tasks.Clear();
-					// The flag is cleared before queueing, so an item is not read again until
-					// ReadReady is set back.
-					foreach (ReadItem item in Tags.Where(t => t.ReadReady)) {
-						item.ReadReady = false;
-						tag = item.Tag;
-						if (item.Format == enumFormat.Bool) {
-							tasks.Add(item.BoolTag.ReadAsync());
-						} else if (item.Format == enumFormat.BoolArray) {
-							// Boolean arrays are read as a DINT.
-							tasks.Add(item.DintTag.ReadAsync());
-						} else if(item.Format == enumFormat.Int ) {
-							tasks.Add(item.IntTag.ReadAsync());
-						} else if (item.Format == enumFormat.Dint) {
-							tasks.Add(item.DintTag.ReadAsync());
-						} else if (item.Format == enumFormat.Real) {
-							tasks.Add(item.RealTag.ReadAsync());
+			Task.Run(() => {
+				try {
+					// One cycle at a time fills tasks.
+					lock (tasks) {
+						tasks.Clear();
+						// The flag is cleared before queueing, so an item is not read again until
+						// ReadReady is set back. A read that fails reports itself with its tag.
+						foreach (ReadItem item in items.Where(t => t.ReadReady)) {
+							item.ReadReady = false;
+							tag = item.Tag;
+							if (item.Format == enumFormat.Bool) {
+								tasks.Add(Reported(item.BoolTag.ReadAsync(), item.Tag, "Logix Read"));
+							} else if (item.Format == enumFormat.BoolArray) {
+								// Boolean arrays are read as a DINT.
+								tasks.Add(Reported(item.DintTag.ReadAsync(), item.Tag, "Logix Read"));
+							} else if(item.Format == enumFormat.Int ) {
+								tasks.Add(Reported(item.IntTag.ReadAsync(), item.Tag, "Logix Read"));
+							} else if (item.Format == enumFormat.Dint) {
+								tasks.Add(Reported(item.DintTag.ReadAsync(), item.Tag, "Logix Read"));
+							} else if (item.Format == enumFormat.Real) {
+								tasks.Add(Reported(item.RealTag.ReadAsync(), item.Tag, "Logix Read"));
+							}
 						}
 					}
-				});
-			} catch (LibPlcTagException ex) {
-				ErrorEvent?.Invoke(tag, "Logix Read", ex.Message);
-			}
+				} catch (Exception ex) {
+					ErrorEvent?.Invoke(tag, "Logix Read", ex.Message);
+				}
+			});
 		}
 
 		public void ReadWriteAsync()
 		{
 			string tag = "";
+			// Taken on the caller's thread, as in ReadAsync.
+			ReadItem[] items = Tags.ToArray();
 
+			Task.Run(() => {
+				try {
+					Task[] queued;
+					// One cycle at a time fills tasks.
+					lock (tasks) {
+						tasks.Clear();
+
+						foreach (ReadItem item in items.Where(t => t.ReadReady)) {
+							item.ReadReady = false;
+							tag = item.Tag;
+							if (item.Format == enumFormat.Bool) {
+								tasks.Add(Reported(item.BoolTag.ReadAsync(), item.Tag, "Logix Read"));
+							} else if (item.Format == enumFormat.BoolArray) {
+								tasks.Add(Reported(item.DintTag.ReadAsync(), item.Tag, "Logix Read"));
+							} else if (item.Format == enumFormat.Int) {
+								tasks.Add(Reported(item.IntTag.ReadAsync(), item.Tag, "Logix Read"));
+							} else if (item.Format == enumFormat.Dint) {
+								tasks.Add(Reported(item.DintTag.ReadAsync(), item.Tag, "Logix Read"));
+							} else if (item.Format == enumFormat.Real) {
+								tasks.Add(Reported(item.RealTag.ReadAsync(), item.Tag, "Logix Read"));
+							}
+						}
+
+						// Values are cast to the tag's width before the write, for example 3.7 becomes
+						// 3 for Int.
+						foreach (ReadItem item in items.Where(t => t.WriteReady && t.WriteNeeded)) {
+							item.ReadReady = false;
+							tag = item.Tag;
+							if (item.Format == enumFormat.Bool) {
+								item.BoolTag.Value = (sbyte)item.Value;
+								tasks.Add(Reported(item.BoolTag.WriteAsync(), item.Tag, "Logix Write"));
+							} else if (item.Format == enumFormat.BoolArray) {
+								// The element's bit is set in the word last read; the other bits stay.
+								item.DintTag.Value = item.WordWith(item.Value);
+								tasks.Add(Reported(item.DintTag.WriteAsync(), item.Tag, "Logix Write"));
+							} else if (item.Format == enumFormat.Int) {
+								item.IntTag.Value = (short)item.Value;
+								tasks.Add(Reported(item.IntTag.WriteAsync(), item.Tag, "Logix Write"));
+							} else if (item.Format == enumFormat.Dint) {
+								item.DintTag.Value = (int)item.Value;
+								tasks.Add(Reported(item.DintTag.WriteAsync(), item.Tag, "Logix Write"));
+							} else if (item.Format == enumFormat.Real) {
+								item.RealTag.Value = (float)item.Value;
+								tasks.Add(Reported(item.RealTag.WriteAsync(), item.Tag, "Logix Write"));
+							}
+						}
+						queued = tasks.ToArray();
+					}
+
+					// Raised once the reads and writes have finished; each one that failed has
+					// reported itself with its tag.
+					Task.WaitAll(queued);
+					PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("ReadComplete"));
+				} catch (Exception ex) {
+					ErrorEvent?.Invoke(tag, "Logix Read", ex.Message);
+				}
+			});
+		}
+
+		/// <summary>
+		/// Waits for a queued read or write of Tag and reports its failure with Tag.
+		/// </summary>
+		private async Task Reported(Task task, string Tag, string Fault)
+		{
 			try {
-				Task.Run(() => {
-					tasks.Clear();
-
-					foreach (ReadItem item in Tags.Where(t => t.ReadReady)) {
-						item.ReadReady = false;
-						tag = item.Tag;
-						if (item.Format == enumFormat.Bool) {
-							tasks.Add(item.BoolTag.ReadAsync());
-						} else if (item.Format == enumFormat.BoolArray) {
-							tasks.Add(item.DintTag.ReadAsync());
-						} else if (item.Format == enumFormat.Int) {
-							tasks.Add(item.IntTag.ReadAsync());
-						} else if (item.Format == enumFormat.Dint) {
-							tasks.Add(item.DintTag.ReadAsync());
-						} else if (item.Format == enumFormat.Real) {
-							tasks.Add(item.RealTag.ReadAsync());
-						}
-					}
-
-					// Values are cast to the tag's width before the write, for example 3.7 becomes
-					// 3 for Int.
-					foreach (ReadItem item in Tags.Where(t => t.WriteReady && t.WriteNeeded)) {
-						item.ReadReady = false;
-						tag = item.Tag;
-						if (item.Format == enumFormat.Bool) {
-							item.BoolTag.Value = (sbyte)item.Value;
-							tasks.Add(item.BoolTag.WriteAsync());
-						} else if (item.Format == enumFormat.BoolArray) {
-							// The element's bit is set in the word last read; the other bits stay.
-							item.DintTag.Value = item.WordWith(item.Value);
-							tasks.Add(item.DintTag.WriteAsync());
-						} else if (item.Format == enumFormat.Int) {
-							item.IntTag.Value = (short)item.Value;
-							tasks.Add(item.IntTag.WriteAsync());
-						} else if (item.Format == enumFormat.Dint) {
-							item.DintTag.Value = (int)item.Value;
-							tasks.Add(item.DintTag.WriteAsync());
-						} else if (item.Format == enumFormat.Real) {
-							item.RealTag.Value = (float)item.Value;
-							tasks.Add(item.RealTag.WriteAsync());
-						}
-					}
-				});
-
-				// Raised once the work is queued, before the reads and writes finish.
-				PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("ReadComplete"));
-			} catch (LibPlcTagException ex) {
-				ErrorEvent?.Invoke(tag, "Logix Read", ex.Message);
+				await task;
+			} catch (Exception ex) {
+				ErrorEvent?.Invoke(Tag, Fault, ex.Message);
 			}
 		}
 
@@ -439,8 +477,8 @@ namespace PLCReadLib.Drivers
 		}
 
 		/// <summary>
-		/// Uses a temporary connection that is opened, written and closed. The method returns
-		/// before the write completes.
+		/// Uses a temporary connection that is opened, written and closed. The method returns once
+		/// the write has completed or failed.
 		/// </summary>
 		public void WriteSync(string Tag, double value, enumFormat format, out string Err)
 		{
@@ -452,7 +490,7 @@ namespace PLCReadLib.Drivers
 					bsc.Subscribe(IPAddress, RoutePath, PlcType);
 					bsc.Write(value);
 					bsc.UnSubscribe();
-				});
+				}).GetAwaiter().GetResult();
 			} catch (Exception ex) {
 				ErrorEvent?.Invoke(Tag, "Logix Write", ex.Message);
 				Err = ex.Message;
@@ -462,7 +500,7 @@ namespace PLCReadLib.Drivers
 		public bool PingTest()
 		{
 			try {
-				Ping pingSender = new Ping();
+				using Ping pingSender = new Ping();
 
 				// Send the ping
 				return pingSender.Send(IPAddress, 120).Status == IPStatus.Success;
