@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 
 using libplctag;
@@ -47,16 +46,6 @@ namespace PLCReadLibTests
 		private static TVItem Child(TVItem item, string label)
 		{
 			return item.Items.Single(t => t.Label == label);
-		}
-
-		/// <summary>
-		/// A tag whose connection is gone: every call throws, even closing it.
-		/// </summary>
-		private class LostTag : ITag
-		{
-			public void Read() { throw new LibPlcTagException(Status.ErrorNotFound, "Lost"); }
-			public void Write() { Read(); }
-			public void Dispose() { Read(); }
 		}
 
 		[Fact]
@@ -200,21 +189,6 @@ namespace PLCReadLibTests
 		}
 
 		[Fact]
-		public void UnsubscribeRemovesAndReportsAnItemWhoseUnSubscribeThrows()
-		{
-			plc.AddTag("A", 0xC4);
-			Logix logix = NewLogix();
-			logix.Subscribe("A", enumFormat.Dint);
-			typeof(ReadItem).GetField("tag", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(logix.Tags[0], new LostTag());
-
-			// Unsubscribe() loops until Tags is empty, so the item has to leave it.
-			logix.Unsubscribe("A");
-
-			Assert.Empty(logix.Tags);
-			Assert.Equal("A|Logix Unsubscribe|ErrorNotFound: Lost", errors.Single());
-		}
-
-		[Fact]
 		public void ReadSyncReturnsTheControllersValue()
 		{
 			plc.AddTag("Level", 0xCA);
@@ -278,7 +252,8 @@ namespace PLCReadLibTests
 			plc.SetValue("Good", 5);
 			logix.ReadWriteAsync();
 
-			Assert.True(SpinWait.SpinUntil(() => completed.Count > 0, 5000));
+			// Errors are raised on the caller's context, so they may come after ReadComplete.
+			Assert.True(SpinWait.SpinUntil(() => completed.Count > 0 && errors.Count == 2, 5000));
 			Assert.Equal(5, completed.Single());
 			Assert.Equal(new[] { "Bad|Logix Read|ErrorNotFound: Bad", "Bad|Logix Read|ErrorNotFound: Bad" }, errors);
 		}

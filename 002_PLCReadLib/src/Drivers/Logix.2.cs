@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Threading;
 using System.Threading.Tasks;
 
 using PLCReadLib.Data;
@@ -65,6 +66,11 @@ namespace PLCReadLib.Drivers
 			set { if (_RoutePath != value && value != "") { _RoutePath = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("RoutePath")); } } }
 
 		private List<Task> tasks = new List<Task>();
+		/// <summary>
+		/// The context the last read cycle was started on (the UI's, in the program). The cycle's
+		/// errors are raised there, as the other members raise theirs on the caller's thread.
+		/// </summary>
+		private SynchronizationContext context;
 
 		public Logix()
 		{
@@ -347,6 +353,7 @@ namespace PLCReadLib.Drivers
 			// Taken on the caller's thread, the one that changes Tags (CheckItems), so the cycle
 			// does not enumerate a list that is being changed.
 			ReadItem[] items = Tags.ToArray();
+			context = SynchronizationContext.Current ?? context;
 
 			Task.Run(() => {
 				try {
@@ -373,7 +380,7 @@ namespace PLCReadLib.Drivers
 						}
 					}
 				} catch (Exception ex) {
-					ErrorEvent?.Invoke(tag, "Logix Read", ex.Message);
+					CycleError(tag, "Logix Read", ex.Message);
 				}
 			});
 		}
@@ -383,6 +390,7 @@ namespace PLCReadLib.Drivers
 			string tag = "";
 			// Taken on the caller's thread, as in ReadAsync.
 			ReadItem[] items = Tags.ToArray();
+			context = SynchronizationContext.Current ?? context;
 
 			Task.Run(() => {
 				try {
@@ -438,7 +446,7 @@ namespace PLCReadLib.Drivers
 					Task.WaitAll(queued);
 					PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("ReadComplete"));
 				} catch (Exception ex) {
-					ErrorEvent?.Invoke(tag, "Logix Read", ex.Message);
+					CycleError(tag, "Logix Read", ex.Message);
 				}
 			});
 		}
@@ -451,7 +459,16 @@ namespace PLCReadLib.Drivers
 			try {
 				await task;
 			} catch (Exception ex) {
-				ErrorEvent?.Invoke(Tag, Fault, ex.Message);
+				CycleError(Tag, Fault, ex.Message);
+			}
+		}
+
+		private void CycleError(string Tag, string Fault, string Details)
+		{
+			if (context == null) {
+				ErrorEvent?.Invoke(Tag, Fault, Details);
+			} else {
+				context.Post(_ => ErrorEvent?.Invoke(Tag, Fault, Details), null);
 			}
 		}
 
